@@ -1,0 +1,71 @@
+/*
+ * Drives a FileStore from incoming packets: file_begin opens a transfer, file_chunk appends data,
+ * and file_end verifies and saves the file. Any failure reports file_error and resets the
+ * receiver. Cancel marks an id so that the next packet carrying it ends the transfer. Each state
+ * change is pushed through notify, and the completed callback is awaited before the sender is told
+ * file_done.
+ */
+namespace GalleLio.Core;
+
+public sealed class FileReceiver(FileStore files, Wire wire, CancellationToken ct, Action<Packet> notify, Func<string, Task> completed)
+{
+    /// <summary>
+    /// id holds the transfer being received, or null when idle. Chunks and ends that arrive with no
+    /// id are ignored.
+    /// </summary>
+    bool failed; long lastProgress; string? id;
+    readonly System.Collections.Concurrent.ConcurrentDictionary<string, byte> cancelled = new();
+
+    public void Cancel(string target) => cancelled[target] = 0;
+
+    private void Row(string state) => notify(new Packet("transfer", state, null, files.CurrentName, files.Expected, null, files.Received, 0, 2, false, id));
+
+    public async Task<bool> HandleAsync(Packet packet)
+    {
+        if (string.IsNullOrWhiteSpace(packet.X) || packet.X.Length > 128) throw new InvalidDataException("ID de transferência inválido.");
+        if (!failed && packet.X != null && cancelled.ContainsKey(packet.X))
+        {
+            // id is cleared, briefly set again so the Cancelado row carries it, then cleared once
+            // more.
+            var exceptId = packet.X; Reset(); id = exceptId; Row("Cancelado"); id = null;
+            if (packet.T != "file_end") await wire.SendAsync(new Packet("file_cancel", packet.X), ct);
+            Reset(); return true;
+        }
+        try
+        {
+            if (packet.T == "file_begin")
+            {
+                if (failed || files.CurrentName != null)
+                {
+                    failed = true; id = packet.X; Row("Ocupado"); await wire.SendAsync(new Packet("file_error", packet.X ?? "", null, "Outro arquivo em andamento."), ct); id = null; return true;
+                }
+                id = packet.X; files.Begin(packet.N ?? "", packet.B); lastProgress = Environment.TickCount64; Row("Aguardando aceite");
+            }
+            else if (packet.T == "file_chunk")
+            {
+                if (id == null) return true;
+                // Progress rows are limited to one per 250 ms. For example, chunks at 100, 200 and
+                // 300 ms after begin produce a row only at 300.
+                files.Chunk(packet.D); var now = Environment.TickCount64; if (now - lastProgress >= 250) { lastProgress = now; Row("Transferindo"); }
+            }
+            else if (packet.T == "file_end")
+            {
+                if (id != null)
+                {
+                    var saved = files.End(packet.Y ?? ""); var path = files.Existing(saved);
+                    await completed(path); await wire.SendAsync(new Packet("file_done", id, null, saved, (long)new FileInfo(path).Length), ct); Row("Concluído");
+                }
+                Reset();
+            }
+            else if (id != null) files.Chunk(null);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            // Cancellation is not caught. Other errors are sent to the peer, except IO errors
+            // during an active transfer, which only produce the local Falhou row.
+            failed = true; if (id == null || ex is not IOException) await wire.SendAsync(new Packet("file_error", id ?? "", null, ex.Message), ct); Row("Falhou"); Reset();
+        }
+        return true;
+    }
+    private void Reset() { if (id != null) cancelled.TryRemove(id, out _); failed = false; id = null; }
+}
