@@ -41,8 +41,8 @@ internal sealed class ScreenView
         for (var i = 0; i < update.Rects.Length; i++)
         {
             var rect = update.Rects[i];
-            // Any codec other than Lossless is decoded as JPEG.
-            var pixels = rect.Codec == ScreenCodec.Lossless
+            // Any codec other than LosslessBgra is decoded as JPEG.
+            var pixels = rect.Codec == ScreenCodec.LosslessBgra
                 ? LosslessTiles.Decode(rect.Data.Span, rect.Width, rect.Height)
                 : DecodeJpeg(rect.Data, rect.Width, rect.Height);
             regions[i] = (new Int32Rect(rect.X, rect.Y, rect.Width, rect.Height), pixels);

@@ -223,7 +223,7 @@ public sealed partial class ClipboardSession(
                     // Indexes count every manifest entry, directories included, so entries [dir,
                     // file, file] produce mg00001.dat and mg00002.dat.
                     var filesOnly = entries.Select((entry, index) => (entry, index)).Where(x => !x.entry.Directory).ToArray();
-                    content = content with { Files = filesOnly.Select(x => Path.Combine(parent[x.entry.Path.Split('\\')[0]], x.entry.Path)).ToArray() };
+                    content = content with { Files = filesOnly.Select(x => Path.Combine(parent[x.entry.Path.Split('\\')[0]], x.entry.Path.Replace('\\', Path.DirectorySeparatorChar))).ToArray() };
                     flatNames = filesOnly.Select(x => FlatName(x.index)).ToArray();
                     label = Label(picked);
                 }

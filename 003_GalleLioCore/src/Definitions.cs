@@ -6,8 +6,6 @@
  */
 namespace GalleLio.Core;
 
-public enum ScreenCodec : byte { Jpeg = 1, Lossless = 2 }
-
 public static class ScreenCursor
 {
     /// <summary>

@@ -22,37 +22,37 @@ public sealed class FileReceiver(FileStore files, Wire wire, CancellationToken c
 
     public async Task<bool> HandleAsync(Packet packet)
     {
-        if (string.IsNullOrWhiteSpace(packet.X) || packet.X.Length > 128) throw new InvalidDataException("ID de transferência inválido.");
-        if (!failed && packet.X != null && cancelled.ContainsKey(packet.X))
+        if (string.IsNullOrWhiteSpace(packet.Id) || packet.Id.Length > 128) throw new InvalidDataException("ID de transferência inválido.");
+        if (!failed && packet.Id != null && cancelled.ContainsKey(packet.Id))
         {
             // id is cleared, briefly set again so the Cancelado row carries it, then cleared once
             // more.
-            var exceptId = packet.X; Reset(); id = exceptId; Row("Cancelado"); id = null;
-            if (packet.T != "file_end") await wire.SendAsync(new Packet("file_cancel", packet.X), ct);
+            var exceptId = packet.Id; Reset(); id = exceptId; Row("Cancelado"); id = null;
+            if (packet.Kind != "file_end") await wire.SendAsync(new Packet("file_cancel", packet.Id), ct);
             Reset(); return true;
         }
         try
         {
-            if (packet.T == "file_begin")
+            if (packet.Kind == "file_begin")
             {
-                if (failed || files.CurrentName != null)
+                if (failed || files.TemporaryPath != null)
                 {
-                    failed = true; id = packet.X; Row("Ocupado"); await wire.SendAsync(new Packet("file_error", packet.X ?? "", null, "Outro arquivo em andamento."), ct); id = null; return true;
+                    failed = true; id = packet.Id; Row("Ocupado"); await wire.SendAsync(new Packet("file_error", packet.Id ?? "", null, "Outro arquivo em andamento."), ct); id = null; return true;
                 }
-                id = packet.X; files.Begin(packet.N ?? "", packet.B); lastProgress = Environment.TickCount64; Row("Aguardando aceite");
+                id = packet.Id; files.Begin(packet.Name ?? "", packet.Size); lastProgress = Environment.TickCount64; Row("Aguardando aceite");
             }
-            else if (packet.T == "file_chunk")
+            else if (packet.Kind == "file_chunk")
             {
                 if (id == null) return true;
                 // Progress rows are limited to one per 250 ms. For example, chunks at 100, 200 and
                 // 300 ms after begin produce a row only at 300.
-                files.Chunk(packet.D); var now = Environment.TickCount64; if (now - lastProgress >= 250) { lastProgress = now; Row("Transferindo"); }
+                files.Chunk(packet.Data); var now = Environment.TickCount64; if (now - lastProgress >= 250) { lastProgress = now; Row("Transferindo"); }
             }
-            else if (packet.T == "file_end")
+            else if (packet.Kind == "file_end")
             {
                 if (id != null)
                 {
-                    var saved = files.End(packet.Y ?? ""); var path = files.Existing(saved);
+                    var saved = files.End(packet.Hash ?? ""); var path = files.Existing(saved);
                     await completed(path); await wire.SendAsync(new Packet("file_done", id, null, saved, (long)new FileInfo(path).Length), ct); Row("Concluído");
                 }
                 Reset();
@@ -67,5 +67,5 @@ public sealed class FileReceiver(FileStore files, Wire wire, CancellationToken c
         }
         return true;
     }
-    private void Reset() { if (id != null) cancelled.TryRemove(id, out _); failed = false; id = null; }
+    private void Reset() { if (id != null) cancelled.TryRemove(id, out _); files.Abort(); failed = false; id = null; }
 }

@@ -143,7 +143,7 @@ public sealed class ScreenEncoder(IScreenSource source)
     {
         int stride = width * 4;
         if (lossless)
-            return new ScreenRect(ScreenCodec.Png, x, y, w, h, LosslessTiles.Encode(frame.Pixels, stride, x, y, w, h));
+            return new ScreenRect(ScreenCodec.LosslessBgra, x, y, w, h, LosslessTiles.Encode(frame.Pixels, stride, x, y, w, h));
         // JPEG input must be a tightly packed w * h * 4 buffer, so the rectangle is copied out row
         // by row.
         var crop = new byte[w * h * 4];

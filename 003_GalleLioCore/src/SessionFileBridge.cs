@@ -38,7 +38,7 @@ public static class SessionFileBridge
         header ??= await wire.ReadAsync(ct);
         if (header.Kind == "assist_error") throw new IOException(header.Text);
         if (header.Kind != "assist_files" || header.Code is < 1 or > 1024) throw new InvalidDataException("Seleção de arquivos inválida.");
-        // A fresh GUID directory per call keeps separate transfers apart. allowOverwrite then only
+        // A fresh GUID directory per call keeps separate transfers apart. preserveNames then only
         // touches names within this selection, and those are unique.
         var directory = Path.Combine(root, Guid.NewGuid().ToString("N"));
         var paths = new List<string>();
@@ -46,7 +46,7 @@ public static class SessionFileBridge
         var complete = false;
         try
         {
-            using var store = new FileStore(directory, allowOverwrite: true);
+            using var store = new FileStore(directory, preserveNames: true);
             for (int i = 0; i < header.Code; i++)
             {
                 var begin = await wire.ReadAsync(ct);
