@@ -39,3 +39,22 @@ public static class Loopback
         return (new Wire(left, ct), new Wire(right, ct));
     }
 }
+
+/// <summary>The relay stand-in on a free loopback port, shared by the tests that go through it.</summary>
+public sealed class RelayFixture : IAsyncLifetime
+{
+    Microsoft.AspNetCore.Builder.WebApplication app = null!;
+    public Uri Endpoint { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        app = GalleLio.Stubs.RelayApp.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
+        await app.StartAsync();
+        Endpoint = new Uri(app.Urls.First().Replace("http://", "ws://") + "/relay");
+    }
+
+    public async Task DisposeAsync() => await app.DisposeAsync();
+}
+
+[CollectionDefinition("relay")]
+public sealed class RelayCollection : ICollectionFixture<RelayFixture>;
