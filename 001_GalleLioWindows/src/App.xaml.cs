@@ -72,7 +72,7 @@ public partial class App : Application
                 HostPreferences.Load().PreserveAutomaticAccess().Save();
                 // A failed registration shows a note only in an interactive session, and
                 // installation still exits with 0.
-                try { await LicensingApi.Install(MachineIdentity.Read()); }
+                try { await LicensingApi.Install(MachineIdentity.Read(), RelayAddress.Endpoint); }
                 catch (Exception) { if (Environment.UserInteractive) MessageBox.Show("O teste será registrado ao conectar ao servidor. Receber suporte não exige cadastro."); }
                 Current.Shutdown(0);
             }

@@ -1,5 +1,6 @@
 /*
- * Holds the view model of one file transfer and the update workflow. TransferItem folds each
+ * The app's window: this computer's panel, kept in the tray while closed. Holds the view model of
+ * one file transfer and the update workflow. TransferItem folds each
  * progress packet into its byte counts, state and direction, keeps a smoothed speed, and reports
  * every property as changed so all bindings refresh together. Updater downloads the installer
  * through UpdateChannel. For the signed-in user it verifies the installer and launches it
@@ -7,6 +8,7 @@
  * silently, and leaves a marker so the app can be reopened afterwards.
  */
 using System.Diagnostics;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.ComponentModel;
 using System.IO;
@@ -26,7 +28,61 @@ using System.Windows.Automation;
 
 namespace GalleLio.Windows;
 
+public partial class MainWindow : Window
+{
+  private readonly Forms.NotifyIcon tray = new() { Icon = Drawing.SystemIcons.Application, Text = "GalleLio", Visible = true, ContextMenuStrip = new Forms.ContextMenuStrip() };
+  private readonly System.Windows.Threading.DispatcherTimer refresh = new() { Interval = TimeSpan.FromSeconds(5) };
+  /// <summary>Set when the app really ends; until then closing the window only hides it in the tray.</summary>
+  private bool exiting;
 
+  public MainWindow()
+  {
+    InitializeComponent();
+    tray.DoubleClick += (_, _) => ShowPanel();
+    tray.ContextMenuStrip!.Items.Add("Abrir", null, (_, _) => ShowPanel());
+    tray.ContextMenuStrip.Items.Add("Sair", null, (_, _) => ExitApplication());
+    Closing += (_, e) => { if (exiting) return; e.Cancel = true; Hide(); };
+    Closed += (_, _) => { refresh.Stop(); tray.Dispose(); };
+    refresh.Tick += (_, _) => ShowAccess();
+  }
+
+  public void ShowPanel()
+  {
+    Show();
+    if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+    Activate();
+  }
+
+  public void ExitApplication()
+  {
+    exiting = true;
+    Close();
+    Application.Current.Shutdown();
+  }
+
+  /// <summary>Windows is signing out or shutting down: let the window close for real.</summary>
+  public void PrepareSystemExit() => exiting = true;
+
+  /// <summary>After an interface fault was logged: the window stays usable and says so.</summary>
+  public void RecoverFromError() => Feedback.Text = "Algo falhou nesta janela e foi registrado no log. Tente novamente.";
+
+  /// <summary>Work that follows the start without holding it: the installed access's state and the update check.</summary>
+  public async Task InitializeBackgroundAsync()
+  {
+    ShowAccess();
+    refresh.Start();
+    try { if (await Updater.CheckAsync(CancellationToken.None) is { } update) Feedback.Text = $"Atualização {update.Version} disponível."; }
+    catch (Exception error) when (error is IOException or HttpRequestException or TaskCanceledException or InvalidDataException) { DiagnosticLog.Error("Verificar atualização", error); }
+  }
+
+  private void ShowAccess()
+  {
+    var status = MachineAccess.Status();
+    AccessState.Text = !MachineAccess.Enabled ? "Acesso instalado desativado."
+      : status is null ? "Acesso instalado ativado; aguardando o serviço."
+      : status.Message + (status.Connected ? " (técnico conectado)" : "");
+  }
+}
 
 public sealed class TransferItem : INotifyPropertyChanged
 {

@@ -2,7 +2,7 @@
  * The host's side of an authorized desktop session, over the devices in Definitions.cs. Screen
  * updates go out with at most two unacknowledged, sound goes out when a source is given, input
  * packets go to the caller, the clipboard and file reception answer their packets, and tools and
- * folder openings go to the agent when it offers IDesktopSessionActions. It runs until either
+ * the folders of received files open through the agent when it offers IDesktopSessionActions. It runs until either
  * side closes.
  */
 using System.Buffers.Binary;
@@ -20,7 +20,8 @@ public static class DesktopHost
         var notices = new OrderedInputSender(packet => wire.SendAsync(packet, token));
         void Notify(Packet packet) => _ = notices.Enqueue(packet);
         var destination = agent as IClipboardFileDestination;
-        var files = new FileReceiver(new FileStore(Path.Combine(cache, "Recebidos")), wire, token, Notify,
+        var received = new FileStore(Path.Combine(cache, "Recebidos"));
+        var files = new FileReceiver(received, wire, token, Notify,
             path => destination?.ChooseDestinationAsync([new ClipboardFile(path)]) ?? Task.CompletedTask);
         using var clipboard = new ClipboardSession(wire, agent, new OutgoingTransfers(token), cache, token, Notify)
         { DeferredTarget = agent as IDeferredClipboardTarget };
@@ -78,7 +79,8 @@ public static class DesktopHost
                     case "file_begin" or "file_chunk" or "file_end": await files.HandleAsync(packet); break;
                     case "file_cancel" when packet.Id is not null: files.Cancel(packet.Id); await files.HandleAsync(packet); break;
                     case "tool": _ = ActAsync(actions => actions.ToolAsync(packet.Text ?? "", token)); break;
-                    case "open_location": _ = ActAsync(actions => actions.OpenFileLocationAsync(packet.Text ?? "", token)); break;
+                    // The technician names a file it sent by the name in its file_done.
+                    case "open_location": _ = ActAsync(actions => actions.OpenFileLocationAsync(received.Existing(packet.Text ?? ""), token)); break;
                     default: await clipboard.HandleAsync(packet); break;
                 }
             }

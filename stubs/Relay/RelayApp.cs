@@ -4,7 +4,7 @@
  * device ID, session ID and certificate fingerprint for a host that proved its device identity),
  * says "paired" to both and forwards binary messages until either side closes. GET /devices/{id}
  * tells who is waiting. Accounts live in memory on an unpaid plan; every licence and trial call is
- * refused.
+ * refused. Updates are served from a folder named by the Updates setting, when given.
  */
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
@@ -106,6 +106,12 @@ public static class RelayApp
             remembered.TryGetValue(body.Secret, out var email) && accounts.TryGetValue(email, out var account)
                 ? Results.Json(Session(account, false) with { RefreshToken = body.Secret }) : Results.Text("Entre novamente.", statusCode: 401));
         app.MapPost("/api/account/forget", (SecretBody body) => Results.Json(remembered.TryRemove(body.Secret, out _)));
+        // Installers come from an optional folder (setting Updates) holding latest.json, an UpdateInfo, and the files.
+        var updates = app.Configuration["Updates"];
+        app.MapGet("/api/update/latest", () => updates is not null && File.Exists(Path.Combine(updates, "latest.json"))
+            ? Results.Text(File.ReadAllText(Path.Combine(updates, "latest.json")), "application/json") : Results.Text("Nenhuma atualização disponível.", statusCode: 404));
+        app.MapGet("/api/update/{file}", (string file) => updates is not null && Path.GetFileName(file) == file && File.Exists(Path.Combine(updates, file))
+            ? Results.File(Path.GetFullPath(Path.Combine(updates, file))) : Results.NotFound());
         // Licences and trials are never granted by a stand-in.
         app.MapPost("/api/install", () => Results.Text("Licença indisponível neste servidor substituto.", statusCode: 403));
         app.MapPost("/api/license/{step}", (string step) => Results.Text("Licença indisponível neste servidor substituto.", statusCode: 403));

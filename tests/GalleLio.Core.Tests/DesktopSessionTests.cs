@@ -43,8 +43,9 @@ public sealed class DesktopSessionTests(RelayFixture relay) : IDisposable
         await technician.SendAsync(new Packet("input_move", null, null, null, 0, null, 0.25, 0.5, 0, false, "stub"));
         var file = scratch.File("leia.txt", "conteúdo");
         var sending = FileStore.SendFileAsync(technician, file, stop.Token, null, "file", "f1");
-        bool lossless = false, sound = false; Packet? done = null;
-        while (!lossless || !sound || done is null)
+        await technician.SendAsync(new Packet("tool", "cmd"));
+        bool lossless = false, sound = false; Packet? done = null, status = null;
+        while (!lossless || !sound || done is null || status is null)
         {
             var packet = await technician.ReadAsync(stop.Token);
             if (packet.Kind == "screen")
@@ -56,8 +57,10 @@ public sealed class DesktopSessionTests(RelayFixture relay) : IDisposable
             }
             sound |= packet.Kind == "audio" && BitConverter.ToInt32(packet.Data!) == 16000;
             if (packet.Kind == "file_done") done = packet;
+            if (packet.Kind == "status") status = packet;
         }
         await sending;
+        Assert.Equal("Ferramentas indisponíveis neste computador.", status.Text);
         Assert.Equal((0.25, 0.5), ((await inputs.Task).X, (await inputs.Task).Y));
         Assert.Equal("conteúdo", File.ReadAllText(Path.Combine(scratch.Root, "host", "Recebidos", done.Name!)));
         technician.Dispose();

@@ -34,7 +34,7 @@ internal static class Program
             // Reporting is best effort; its own failure is swallowed so the exit code is still 1.
             try
             {
-                MachineAccess.Report(0, fatal: false, retry: false, $"Agente: {error.Message}");
+                MachineAccess.Report(0, available: false, connected: false, $"Agente: {error.Message}");
             }
             catch
             {

@@ -18,7 +18,7 @@ using System.Threading.Channels;
 using Microsoft.Win32.SafeHandles;
 using GalleLio.Core;
 namespace GalleLio.Windows;
-internal sealed class InstalledSessionBridge : IClipboardAgent, ICancellableClipboardFileDestination, IClipboardFileDestination, IClipboardSnapshotLifetime, IClipboardChangeSource, IClipboardPathSource, IDeferredClipboardTarget, IDisposable
+internal sealed class InstalledSessionBridge : IClipboardAgent, ICancellableClipboardFileDestination, IClipboardFileDestination, IClipboardSnapshotLifetime, IClipboardChangeSource, IClipboardPathSource, IDeferredClipboardTarget, IDesktopSessionActions, IDisposable
 {
     /// <summary>
     /// clipboard gates every public operation through CheckClipboard. lifetime is linked into every

@@ -141,8 +141,8 @@ internal static partial class SessionAssistant
 				DiagnosticLog.Stage("colar: pedindo os arquivos ao serviço");
 				await wire.SendAsync(new Packet("assist_offer_download"), ct);
 				return await waiting.Task;
-			}, () => wire.SendAsync(new Packet("assist_offer_abandoned"), ct), ready: true,
-				onPasting: () => wire.SendAsync(new Packet("assist_offer_pasting"), ct));
+			}, () => wire.SendAsync(new Packet("assist_offer_abandoned"), ct), flat: true,
+				pasting: () => wire.SendAsync(new Packet("assist_offer_pasting"), ct));
 			// Taken after the offer is placed, so any later change in the sequence number means
 			// the clipboard was replaced.
 			uint pasteSeed = GetClipboardSequenceNumber();
