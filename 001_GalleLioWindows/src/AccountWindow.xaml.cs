@@ -47,8 +47,8 @@ public partial class AccountWindow : Window
             try
             {
                 result = register
-                    ? await LicensingApi.Register(NameInput.Text, Email.Text, Phone.Text, Password.Password, machine, null, KeepSignedIn.IsChecked == true)
-                    : await LicensingApi.Login(Email.Text, Password.Password, machine, null, false, KeepSignedIn.IsChecked == true);
+                    ? await LicensingApi.Register(NameInput.Text, Email.Text, Phone.Text, Password.Password, machine, RelayAddress.Endpoint, KeepSignedIn.IsChecked == true)
+                    : await LicensingApi.Login(Email.Text, Password.Password, machine, RelayAddress.Endpoint, false, KeepSignedIn.IsChecked == true);
                 Result = result;
             }
             catch (LicensingException error) when (!register && error.StatusCode == System.Net.HttpStatusCode.Conflict)
@@ -60,7 +60,7 @@ public partial class AccountWindow : Window
                     Feedback.Text = "Troca cancelada. O outro dispositivo continua conectado.";
                     return;
                 }
-                result = await LicensingApi.Login(Email.Text, Password.Password, machine, null, true, KeepSignedIn.IsChecked == true);
+                result = await LicensingApi.Login(Email.Text, Password.Password, machine, RelayAddress.Endpoint, true, KeepSignedIn.IsChecked == true);
                 Result = result;
             }
             DialogResult = true;

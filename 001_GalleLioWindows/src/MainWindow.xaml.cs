@@ -1,6 +1,9 @@
 /*
- * The app's window: this computer's panel, kept in the tray while closed. Holds the view model of
- * one file transfer and the update workflow. TransferItem folds each
+ * The app's window, kept in the tray while closed. Its sidebar holds this computer's installed
+ * access (fixed ID, permanent password, state), the technician's account and logo, the rooms and
+ * the connection by ID, the session's clipboard, files and tools, the transfer rows and updates;
+ * the rest shows the remote screen and takes the input sent to it. Holds the view model of one
+ * file transfer and the update workflow. TransferItem folds each
  * progress packet into its byte counts, state and direction, keeps a smoothed speed, and reports
  * every property as changed so all bindings refresh together. Updater downloads the installer
  * through UpdateChannel. For the signed-in user it verifies the installer and launches it
@@ -25,24 +28,46 @@ using Controls=System.Windows.Controls;
 using Animation=System.Windows.Media.Animation;
 using System.Windows;
 using System.Windows.Automation;
+using System.Windows.Input;
 
 namespace GalleLio.Windows;
 
+
 public partial class MainWindow : Window
 {
+  private static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalleLio");
+  private static string RoomsPath => Path.Combine(Folder, "salas.json");
+  private readonly SavedConnectionPasswords passwords = new(Path.Combine(Folder, "senhas.json"), WindowsIdentityProtection.Protect, WindowsIdentityProtection.Unprotect);
   private readonly Forms.NotifyIcon tray = new() { Icon = Drawing.SystemIcons.Application, Text = "GalleLio", Visible = true, ContextMenuStrip = new Forms.ContextMenuStrip() };
   private readonly System.Windows.Threading.DispatcherTimer refresh = new() { Interval = TimeSpan.FromSeconds(5) };
+  private readonly System.Collections.ObjectModel.ObservableCollection<TransferItem> transfers = [];
+  private readonly ScreenView view = new();
+  private readonly AudioPlayer audio = new();
+  private readonly SidebarMotion sidebar;
   /// <summary>Set when the app really ends; until then closing the window only hides it in the tray.</summary>
-  private bool exiting;
+  private bool exiting, sidebarOpen = true;
+  private LoginResult? login;
+  // The session: its wire, what stops it, its clipboard and queues, the monitor binding of the
+  // last update (echoed in pointer packets), and the names the host saved the sent files under.
+  private Wire? wire;
+  private CancellationTokenSource? sessionStop;
+  private ClipboardSession? clipboard;
+  private OutgoingTransfers? outgoing;
+  private OrderedInputSender? input;
+  private string monitorId = "";
+  private readonly Dictionary<string, string> sentFiles = [];
 
   public MainWindow()
   {
     InitializeComponent();
+    sidebar = new SidebarMotion(width => Sidebar.Width = width);
+    Transfers.ItemsSource = transfers;
+    Tools.ItemsSource = SessionAssistant.Tools.Keys;
     tray.DoubleClick += (_, _) => ShowPanel();
     tray.ContextMenuStrip!.Items.Add("Abrir", null, (_, _) => ShowPanel());
     tray.ContextMenuStrip.Items.Add("Sair", null, (_, _) => ExitApplication());
     Closing += (_, e) => { if (exiting) return; e.Cancel = true; Hide(); };
-    Closed += (_, _) => { refresh.Stop(); tray.Dispose(); };
+    Closed += (_, _) => { refresh.Stop(); Disconnect(); sidebar.Dispose(); audio.Dispose(); tray.Dispose(); };
     refresh.Tick += (_, _) => ShowAccess();
   }
 
@@ -66,14 +91,27 @@ public partial class MainWindow : Window
   /// <summary>After an interface fault was logged: the window stays usable and says so.</summary>
   public void RecoverFromError() => Feedback.Text = "Algo falhou nesta janela e foi registrado no log. Tente novamente.";
 
-  /// <summary>Work that follows the start without holding it: the installed access's state and the update check.</summary>
+  /// <summary>Work that follows the start without holding it: the installed access's state, the saved sign-in and the update check.</summary>
   public async Task InitializeBackgroundAsync()
   {
     ShowAccess();
     refresh.Start();
+    if (SavedTechnicianLogin.Load() is { } saved)
+      try { login = await LicensingApi.Resume(saved.Secret, MachineIdentity.Read(), RelayAddress.Endpoint); ShowAccount(); }
+      catch (LicensingException error) { SavedTechnicianLogin.Clear(); Feedback.Text = error.Message; }
+      catch (Exception error) when (error is IOException or HttpRequestException or TaskCanceledException) { DiagnosticLog.Error("Retomar login", error); }
     try { if (await Updater.CheckAsync(CancellationToken.None) is { } update) Feedback.Text = $"Atualização {update.Version} disponível."; }
     catch (Exception error) when (error is IOException or HttpRequestException or TaskCanceledException or InvalidDataException) { DiagnosticLog.Error("Verificar atualização", error); }
   }
+
+  /// <summary>Runs a click's work and shows its failure, so no click can stop the app.</summary>
+  private async void Run(Func<Task> work)
+  {
+    try { await work(); }
+    catch (Exception error) when (error is not OutOfMemoryException) { Feedback.Text = error is UnauthorizedAccessException && error.Message.Length == 0 ? "Permissão negada." : error.Message; }
+  }
+
+  // This computer -------------------------------------------------------------------------------
 
   private void ShowAccess()
   {
@@ -81,6 +119,344 @@ public partial class MainWindow : Window
     AccessState.Text = !MachineAccess.Enabled ? "Acesso instalado desativado."
       : status is null ? "Acesso instalado ativado; aguardando o serviço."
       : status.Message + (status.Connected ? " (técnico conectado)" : "");
+  }
+
+  private void ShowId_Click(object sender, RoutedEventArgs e)
+  {
+    if (MachineAccess.Load()?.DeviceId is not { } id) { Feedback.Text = "Ative o acesso instalado para este computador receber seu ID fixo."; return; }
+    new AccessCodeWindow(string.Join(' ', id.Chunk(3).Select(group => new string(group)))) { Owner = this }.ShowDialog();
+  }
+
+  /// <summary>Needs the app opened as administrator: the service and its folder belong to the system.</summary>
+  private void EnableAccess_Click(object sender, RoutedEventArgs e) => Run(async () =>
+  {
+    var credential = UnattendedPassword.Create(AccessPassword.Password);
+    AccessPassword.Clear();
+    var previous = MachineAccess.Load();
+    MachineAccess.SecureDirectory();
+    // A new nonce makes a running worker start again with the new password.
+    MachineAccess.Save(new MachineAccessSettings(true, credential, WindowsStartup.UserId, previous?.DeviceId, Guid.NewGuid().ToString("N"), previous?.ClipboardEnabled ?? true));
+    await MachineService.InstallAndStart();
+    HostPreferences.Load().PreserveAutomaticAccess().Save();
+    Feedback.Text = "Acesso instalado ativado. O ID fixo aparece assim que o serviço iniciar.";
+    ShowAccess();
+  });
+
+  private void DisableAccess_Click(object sender, RoutedEventArgs e) => Run(async () =>
+  {
+    await MachineAccess.RemoveService();
+    HostPreferences.Load().PreserveAutomaticAccess().Save();
+    Feedback.Text = "Acesso instalado desativado.";
+    ShowAccess();
+  });
+
+  // The technician's account -------------------------------------------------------------------
+
+  private void ShowAccount()
+  {
+    AccountState.Text = login is null ? "Sem conta conectada." : $"{login.Profile.Name} ({login.Profile.Email})";
+    AccountButton.Content = login is null ? "Entrar" : "Sair";
+    // Only a plan that allows it shows its own logo.
+    Logo.Source = login is not null && PaidFeatures.CanCustomizeLogo(login.Profile, login.Profile.ServerTime) ? BrandLogoStore.Load(login.Profile.Id) : null;
+  }
+
+  private void Account_Click(object sender, RoutedEventArgs e) => Run(async () =>
+  {
+    if (login is not null)
+    {
+      if (SavedTechnicianLogin.Load() is { } saved) await LicensingApi.Forget(saved.Secret, MachineIdentity.Read(), RelayAddress.Endpoint);
+      SavedTechnicianLogin.Clear();
+      login = null;
+    }
+    else
+    {
+      var window = new AccountWindow(MachineIdentity.Read(), SavedTechnicianLogin.Load()?.Email) { Owner = this };
+      if (window.ShowDialog() != true) return;
+      login = window.Result;
+      if (login.RefreshToken is { } secret) new SavedTechnicianLogin(login.Profile.Email, secret).Save();
+    }
+    ShowAccount();
+  });
+
+  private void Logo_Click(object sender, RoutedEventArgs e) => Run(() =>
+  {
+    var profile = login?.Profile ?? throw new InvalidOperationException("Entre na sua conta para trocar a logomarca.");
+    var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Imagens (*.png;*.jpg)|*.png;*.jpg;*.jpeg" };
+    if (dialog.ShowDialog(this) != true) return Task.CompletedTask;
+    BrandLogoStore.Save(profile, BrandLogoStore.Read(dialog.FileName));
+    ShowAccount();
+    return Task.CompletedTask;
+  });
+
+  private void ResetLogo_Click(object sender, RoutedEventArgs e) => Run(() =>
+  {
+    BrandLogoStore.Reset(login?.Profile ?? throw new InvalidOperationException("Entre na sua conta para trocar a logomarca."));
+    ShowAccount();
+    return Task.CompletedTask;
+  });
+
+  // Connecting ----------------------------------------------------------------------------------
+
+  private void Rooms_Click(object sender, RoutedEventArgs e)
+  {
+    var rooms = new RoomsWindow(RoomsPath) { Owner = this };
+    if (rooms.ShowDialog() == true && rooms.SelectedComputer is { } computer) Run(() => ConnectAsync(computer.DeviceId, computer.Name, rooms.SelectedRoomId));
+  }
+
+  private void ConnectId_Click(object sender, RoutedEventArgs e) => Run(() => ConnectAsync(RemoteId.Text, "Computador " + RemoteId.Text.Trim(), null));
+
+  /// <summary>
+  /// A computer of a room is checked against the fingerprint the room keeps (remembered at the
+  /// first connection); a saved password only goes to the computer it was saved for.
+  /// </summary>
+  private async Task ConnectAsync(string deviceId, string name, string? roomId)
+  {
+    if (wire is not null) throw new InvalidOperationException("Desconecte a sessão atual antes de conectar a outro computador.");
+    deviceId = DeviceIdentity.NormalizeId(deviceId);
+    var saved = passwords.Get(deviceId);
+    var ask = new ConnectionPasswordWindow(name, saved) { Owner = this };
+    if (ask.ShowDialog() != true) return;
+    string? password = ask.ConnectionPassword.Length > 0 ? ask.ConnectionPassword : null, fingerprint = null;
+    var stop = new CancellationTokenSource();
+    Feedback.Text = password is null ? "Aguardando a permissão de quem está no computador…" : "Conectando…";
+    Wire connected;
+    try
+    {
+      connected = await DesktopChannel.JoinAsync(deviceId, password, login?.Profile.Name ?? Environment.UserName, pin =>
+      {
+        fingerprint = pin;
+        if (roomId is not null) new RoomStore(RoomsPath).RememberFingerprint(roomId, deviceId, pin);
+        if (password is not null && password == saved?.Password && !string.Equals(saved.Fingerprint, pin, StringComparison.OrdinalIgnoreCase))
+          throw new InvalidDataException("A identidade deste computador mudou. Confirme com o cliente antes de usar a senha salva.");
+      }, stop.Token, RelayAddress.Endpoint);
+    }
+    catch { stop.Dispose(); throw; }
+    if (password is not null)
+    {
+      if (ask.RememberPassword) passwords.Save(deviceId, password, fingerprint!);
+      else passwords.Remove(deviceId);
+    }
+    StartSession(connected, stop);
+    Feedback.Text = "Conectado a " + name + ".";
+    if (roomId is null && !new RoomStore(RoomsPath).Load().Any(room => room.Computers!.Any(c => c.DeviceId == deviceId)))
+      new SaveDeviceWindow(RoomsPath, deviceId, name, fingerprint!) { Owner = this }.ShowDialog();
+  }
+
+  // The session ---------------------------------------------------------------------------------
+
+  private void StartSession(Wire connected, CancellationTokenSource stop)
+  {
+    wire = connected;
+    sessionStop = stop;
+    outgoing = new OutgoingTransfers(stop.Token);
+    clipboard = new ClipboardSession(connected, new WpfClipboard(Dispatcher), outgoing, Path.Combine(Folder, "Sessao"), stop.Token, packet => Dispatcher.InvokeAsync(() => Row(packet)));
+    input = new OrderedInputSender(packet => connected.SendAsync(packet, stop.Token));
+    SessionTools.IsEnabled = true;
+    sidebarOpen = false;
+    sidebar.MoveTo(0);
+    Screen.Focus();
+    _ = Task.Run(() => ReadAsync(connected, clipboard, stop.Token));
+  }
+
+  /// <summary>Every packet of the host until the channel closes; painting happens on the UI thread.</summary>
+  private async Task ReadAsync(Wire connected, ClipboardSession session, CancellationToken ct)
+  {
+    try
+    {
+      while (true)
+      {
+        var packet = await connected.ReadAsync(ct);
+        switch (packet.Kind)
+        {
+          case ScreenUpdate.Kind:
+            var decoded = ScreenView.Decode(packet.Data!);
+            bool refresh = await Dispatcher.InvokeAsync(() => { monitorId = decoded.Update.MonitorId; var full = view.Paint(Screen, decoded); Stats.Text = view.Stats; return full; });
+            await connected.SendAsync(new Packet(ScreenUpdate.AckKind), ct);
+            if (refresh) await connected.SendAsync(new Packet(ScreenUpdate.RefreshKind), ct);
+            break;
+          case "audio":
+            var samples = new short[(packet.Data!.Length - 4) / 2];
+            Buffer.BlockCopy(packet.Data, 4, samples, 0, samples.Length * 2);
+            audio.Play(samples, BitConverter.ToInt32(packet.Data, 0));
+            break;
+          case "status": _ = Dispatcher.InvokeAsync(() => Feedback.Text = packet.Text); break;
+          // The host's rows say receiving for what this side sends, and the reverse.
+          case "transfer": _ = Dispatcher.InvokeAsync(() => Row(packet with { Code = packet.Code == 2 ? 1 : packet.Code == 1 ? 2 : 0 })); break;
+          case "file_done":
+            _ = Dispatcher.InvokeAsync(() => { sentFiles[packet.Text!] = packet.Name!; Row(new Packet("transfer", "Concluído", null, null, 0, null, 0, 0, 1, false, packet.Text)); });
+            break;
+          case "file_error" or "file_cancel":
+            _ = Dispatcher.InvokeAsync(() => { Row(new Packet("transfer", packet.Kind == "file_error" ? "Falhou" : "Cancelado", null, null, 0, null, 0, 0, 1, false, packet.Text)); if (packet.Name is not null) Feedback.Text = packet.Name; });
+            break;
+          default: await session.HandleAsync(packet); break;
+        }
+      }
+    }
+    catch (Exception error) when (error is IOException or InvalidDataException or OperationCanceledException or System.Text.Json.JsonException or ObjectDisposedException) { }
+    finally { _ = Dispatcher.InvokeAsync(() => { if (wire == connected) { Disconnect(); Feedback.Text = "Sessão encerrada."; } }); }
+  }
+
+  private void Disconnect()
+  {
+    if (wire is null) return;
+    sessionStop!.Cancel();
+    clipboard!.Dispose();
+    wire.Dispose();
+    sessionStop.Dispose();
+    wire = null; clipboard = null; outgoing = null; input = null; sessionStop = null;
+    view.Clear(Screen);
+    Screen.Source = null;
+    Stats.Text = "";
+    SessionTools.IsEnabled = false;
+    sidebarOpen = true;
+    sidebar.MoveTo(270);
+  }
+
+  private void Disconnect_Click(object sender, RoutedEventArgs e) => Disconnect();
+
+  private void Sidebar_Click(object sender, RoutedEventArgs e) => sidebar.MoveTo((sidebarOpen = !sidebarOpen) ? 270 : 0);
+
+  private void Mute_Click(object sender, RoutedEventArgs e) => audio.Muted = Mute.IsChecked == true;
+
+  /// <summary>Adds or updates the row of a transfer, by its id.</summary>
+  private void Row(Packet packet)
+  {
+    if (packet.Kind is not ("transfer" or "progress") || packet.Id is null) { if (packet.Kind == "status") Feedback.Text = packet.Text; return; }
+    var item = transfers.FirstOrDefault(row => row.Id == packet.Id);
+    if (item is null) transfers.Insert(0, item = new TransferItem(packet.Id) { TechnicianSession = true });
+    item.Update(packet);
+  }
+
+  // Input: pointer positions travel as fractions of the frame, with the frame's monitor binding.
+
+  private Packet Pointer(string kind, MouseEventArgs e, int code = 0, bool pressed = false)
+  {
+    var at = e.GetPosition(Screen);
+    return new Packet(kind, null, null, null, 0, null, Math.Clamp(at.X / Math.Max(1, Screen.ActualWidth), 0, 1), Math.Clamp(at.Y / Math.Max(1, Screen.ActualHeight), 0, 1), code, pressed, monitorId);
+  }
+
+  private void Screen_MouseMove(object sender, MouseEventArgs e) { if (Screen.Source is not null) _ = input?.Enqueue(Pointer("input_move", e)); }
+
+  private void Screen_MouseButton(object sender, MouseButtonEventArgs e)
+  {
+    if (Screen.Source is null || input is null) return;
+    int code = e.ChangedButton switch { MouseButton.Left => 1, MouseButton.Right => 2, MouseButton.Middle => 3, _ => 0 };
+    if (code == 0) return;
+    Screen.Focus();
+    if (e.ButtonState == MouseButtonState.Pressed) Screen.CaptureMouse(); else Screen.ReleaseMouseCapture();
+    _ = input.Enqueue(Pointer("input_button", e, code, e.ButtonState == MouseButtonState.Pressed));
+    e.Handled = true;
+  }
+
+  private void Screen_MouseWheel(object sender, MouseWheelEventArgs e) { if (Screen.Source is not null) _ = input?.Enqueue(Pointer("input_wheel", e, e.Delta)); }
+
+  private void Window_Key(object sender, KeyEventArgs e)
+  {
+    if (input is null || !Screen.IsKeyboardFocused) return;
+    var key = e.Key == Key.System ? e.SystemKey : e.Key;
+    _ = input.Enqueue(new Packet("input_key", null, null, null, 0, null, 0, 0, KeyInterop.VirtualKeyFromKey(key), e.IsDown, null));
+    e.Handled = true;
+  }
+
+  // Clipboard, files and tools -------------------------------------------------------------------
+
+  /// <summary>Folders go as an offer the other side pastes when it wants; text and files go at once.</summary>
+  private void PushClipboard_Click(object sender, RoutedEventArgs e) => Run(async () =>
+  {
+    var session = clipboard ?? throw new InvalidOperationException("Conecte a um computador primeiro.");
+    if (Clipboard.ContainsFileDropList() && Clipboard.GetFileDropList().Cast<string>().ToArray() is var paths && paths.Any(Directory.Exists))
+    {
+      await session.OfferAsync(paths, await Task.Run(() => ClipboardManifest.Build(paths, CancellationToken.None)));
+      Feedback.Text = "Cópia oferecida: cole no computador remoto.";
+    }
+    else Feedback.Text = await session.PushAsync() ? "Cópia enviada ao computador remoto." : "Nada foi enviado.";
+  });
+
+  private void PullClipboard_Click(object sender, RoutedEventArgs e) => Run(async () =>
+  {
+    var content = await (clipboard ?? throw new InvalidOperationException("Conecte a um computador primeiro.")).PullAsync();
+    if (content.Files is { Length: > 0 } files)
+    {
+      var list = new System.Collections.Specialized.StringCollection();
+      list.AddRange(files);
+      Clipboard.SetFileDropList(list);
+    }
+    else Clipboard.SetText(content.Text ?? "");
+    Feedback.Text = "Cópia remota pronta para colar aqui.";
+  });
+
+  private void SendFiles_Click(object sender, RoutedEventArgs e) => Run(async () =>
+  {
+    if (wire is not { } connected || outgoing is null) throw new InvalidOperationException("Conecte a um computador primeiro.");
+    var dialog = new Microsoft.Win32.OpenFileDialog { Multiselect = true };
+    if (dialog.ShowDialog(this) != true) return;
+    var queue = outgoing;
+    foreach (var path in dialog.FileNames)
+    {
+      var id = Guid.NewGuid().ToString("N");
+      sentFiles[id] = "";
+      Row(new Packet("transfer", "Na fila", null, Path.GetFileName(path), new FileInfo(path).Length, null, 0, 0, 1, false, id));
+      await queue.RunAsync(token => FileStore.SendFileAsync(connected, path, token, progress => Dispatcher.InvokeAsync(() => Row(progress with { Code = 1 })), "file", id));
+    }
+  });
+
+  private void CancelTransfer_Click(object sender, RoutedEventArgs e) => Run(async () =>
+  {
+    if ((sender as FrameworkElement)?.DataContext is not TransferItem item || wire is not { } connected) return;
+    if (sentFiles.ContainsKey(item.Id))
+    {
+      // The host drops the partial file and answers file_cancel.
+      outgoing?.Cancel();
+      await connected.SendAsync(new Packet("file_cancel") { Id = item.Id });
+    }
+    else if (clipboard is not null) await clipboard.CancelFileAsync(item.Id);
+  });
+
+  private void OpenLocation_Click(object sender, RoutedEventArgs e) => Run(async () =>
+  {
+    if ((sender as FrameworkElement)?.DataContext is not TransferItem item) return;
+    if (item.OpensRemote && wire is { } connected && sentFiles.TryGetValue(item.Id, out var saved) && saved.Length > 0)
+      await connected.SendAsync(new Packet("open_location", saved));
+    else if (item.LocalPath is { } local)
+      using (Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{local}\""))) { }
+  });
+
+  private void Tool_Click(object sender, RoutedEventArgs e) => Run(async () =>
+  {
+    if (wire is not { } connected || Tools.SelectedItem is not string tool) throw new InvalidOperationException("Escolha uma ferramenta.");
+    await connected.SendAsync(new Packet("tool", tool));
+  });
+
+  // Updates ---------------------------------------------------------------------------------------
+
+  /// <summary>With the service installed, it installs the update itself; otherwise this user does, with elevation.</summary>
+  private void Update_Click(object sender, RoutedEventArgs e) => Run(async () =>
+  {
+    var info = await Updater.CheckAsync(CancellationToken.None);
+    if (info is null) { Feedback.Text = "Você já tem a versão mais recente."; return; }
+    if (MachineService.State() != 0)
+    {
+      Updater.RequestServiceUpdate();
+      Feedback.Text = $"O serviço instalará a versão {info.Version} em instantes.";
+      return;
+    }
+    await Updater.InstallInteractiveAsync(info, (done, total) => Dispatcher.InvokeAsync(() => Feedback.Text = $"Baixando a versão {info.Version}: {done * 100 / Math.Max(1, total)}%"), CancellationToken.None);
+    ExitApplication();
+  });
+
+  /// <summary>The technician's clipboard for the session, always touched on the window's thread.</summary>
+  private sealed class WpfClipboard(System.Windows.Threading.Dispatcher dispatcher) : IClipboardAgent
+  {
+    public Task<ClipboardContent> ReadAsync(CancellationToken ct) => dispatcher.InvokeAsync(() => Clipboard.ContainsFileDropList()
+      ? new ClipboardContent(Files: Clipboard.GetFileDropList().Cast<string>().ToArray())
+      : new ClipboardContent(Clipboard.ContainsText() ? Clipboard.GetText() : null)).Task;
+    public Task SetTextAsync(string text, CancellationToken ct) => dispatcher.InvokeAsync(() => Clipboard.SetText(text)).Task;
+    public Task SetFilesAsync(string[] paths, CancellationToken ct) => dispatcher.InvokeAsync(() =>
+    {
+      var list = new System.Collections.Specialized.StringCollection();
+      list.AddRange(paths);
+      Clipboard.SetFileDropList(list);
+    }).Task;
   }
 }
 
@@ -133,6 +509,7 @@ public sealed class TransferItem : INotifyPropertyChanged
   public string Amount => Format(Bytes) + " / " + Format(Total);
   public bool CanCancel => State is not ("Concluído" or "Cancelado" or "Falhou" or "Cancelando");
   public event PropertyChangedEventHandler? PropertyChanged;
+  public TransferItem(string id) => Id = id;
   public void Update(Packet packet)
   {
     Name=packet.Name??Name;

@@ -15,7 +15,7 @@ namespace GalleLio.Windows;
 internal static partial class SessionAssistant
 {
 	/// <summary>The maintenance tools a technician may open, by name.</summary>
-	private static readonly Dictionary<string, string> Tools = new(StringComparer.OrdinalIgnoreCase)
+	internal static readonly Dictionary<string, string> Tools = new(StringComparer.OrdinalIgnoreCase)
 	{
 		["taskmgr"] = "taskmgr.exe", ["cmd"] = "cmd.exe", ["control"] = "control.exe", ["msinfo32"] = "msinfo32.exe", ["explorer"] = "explorer.exe",
 	};
