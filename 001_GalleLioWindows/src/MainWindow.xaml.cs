@@ -375,13 +375,9 @@ public partial class MainWindow : Window
   private void PullClipboard_Click(object sender, RoutedEventArgs e) => Run(async () =>
   {
     var content = await (clipboard ?? throw new InvalidOperationException("Conecte a um computador primeiro.")).PullAsync();
-    if (content.Files is { Length: > 0 } files)
-    {
-      var list = new System.Collections.Specialized.StringCollection();
-      list.AddRange(files);
-      Clipboard.SetFileDropList(list);
-    }
-    else Clipboard.SetText(content.Text ?? "");
+    var local = new WpfClipboard(Dispatcher);
+    if (content.Files is { Length: > 0 } files) await local.SetFilesAsync(files, CancellationToken.None);
+    else await local.SetTextAsync(content.Text ?? "", CancellationToken.None);
     Feedback.Text = "Cópia remota pronta para colar aqui.";
   });
 
