@@ -108,7 +108,7 @@ public partial class MainWindow : Window
   private async void Run(Func<Task> work)
   {
     try { await work(); }
-    catch (Exception error) when (error is not OutOfMemoryException) { Feedback.Text = error is UnauthorizedAccessException && error.Message.Length == 0 ? "Permissão negada." : error.Message; }
+    catch (Exception error) when (error is not OutOfMemoryException) { Feedback.Text = error.Message; }
   }
 
   // This computer -------------------------------------------------------------------------------

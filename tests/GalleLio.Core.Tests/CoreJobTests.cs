@@ -97,7 +97,7 @@ public sealed class CoreJobTests
         Assert.Throws<InvalidDataException>(() => LosslessTiles.Decode(LosslessTiles.Encode(new byte[16], 8, 0, 0, 2, 2), 2, 1));
     }
 
-    static async Task<(Packet Reply, string? Saved)> ReceiveFileAsync(Scratch scratch, string source, Func<Wire, Task> send)
+    static async Task<(Packet Reply, string? Saved)> ReceiveFileAsync(Scratch scratch, Func<Wire, Task> send)
     {
         var (sender, receiver) = await Loopback.WiresAsync();
         string? saved = null;
@@ -122,7 +122,7 @@ public sealed class CoreJobTests
         using var scratch = new Scratch();
         var source = scratch.File("relatório.txt", new string('x', 150_000));
         var progress = new List<Packet>();
-        var (reply, saved) = await ReceiveFileAsync(scratch, source, async wire =>
+        var (reply, saved) = await ReceiveFileAsync(scratch, async wire =>
         {
             await FileStore.SendFileAsync(wire, source, default, progress.Add, "file", "t1");
             await FileStore.SendFileAsync(wire, source, default, null, "file", "t0");
@@ -138,7 +138,7 @@ public sealed class CoreJobTests
     {
         using var scratch = new Scratch();
         var source = scratch.File("a.txt", "abc");
-        var (reply, saved) = await ReceiveFileAsync(scratch, source, async wire =>
+        var (reply, saved) = await ReceiveFileAsync(scratch, async wire =>
         {
             for (int i = 0; i < 2; i++)
             {
