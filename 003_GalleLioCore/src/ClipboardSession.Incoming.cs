@@ -50,6 +50,10 @@ public sealed partial class ClipboardSession
         catch (Exception error)
         {
             FinishGroup(ref sendGroup, false, error is OperationCanceledException ? "Cancelado" : "Falhou");
+            // A send cancelled here ends the peer's incoming selection too.
+            if (error is OperationCanceledException)
+                try { await wire.SendAsync(new Packet("clipboard_error", "Envio cancelado.", null, null, 0, null, 0, 0, 0, false, group), ct); }
+                catch (Exception) { }
             throw;
         }
         finally
@@ -115,7 +119,8 @@ public sealed partial class ClipboardSession
                 Drop(packet.Id);
                 break;
             case "clipboard_selection" or "clipboard_file_begin" or "clipboard_file_chunk" or "clipboard_file_end" or "clipboard_end":
-                var id = incomingId;
+                // A refused selection is answered under its own id, not under an older one still open.
+                var id = packet.Kind == "clipboard_selection" ? packet.Id : incomingId;
                 try { await ReceiveAsync(packet); }
                 catch (Exception error) when (error is not OperationCanceledException)
                 {

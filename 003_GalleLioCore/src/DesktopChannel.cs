@@ -8,16 +8,34 @@
 using System.Net.Security;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 
 namespace GalleLio.Core;
 
 public static class DesktopChannel
 {
-    static async Task<SslStream> PairAsync(WebSocket socket, CancellationToken ct)
+    static async Task<Stream> PairAsync(WebSocket socket, CancellationToken ct)
     {
         try { await RelayConnection.ExpectAsync(socket, "paired", ct); }
         catch { socket.Dispose(); throw; }
-        return new SslStream(WebSocketStream.Create(socket, WebSocketMessageType.Binary, ownsWebSocket: true));
+        return WebSocketStream.Create(socket, WebSocketMessageType.Binary, ownsWebSocket: true);
+    }
+
+    /// <summary>
+    /// The host's TLS stream. SslStream's server side on Windows cannot use the identity's ephemeral
+    /// key, so it serves with a copy whose key is not ephemeral, disposed with the session.
+    /// </summary>
+    sealed class HostStream(Stream inner, X509Certificate2 identity) : SslStream(inner)
+    {
+        public readonly X509Certificate2 Certificate = Copy(identity);
+
+        static X509Certificate2 Copy(X509Certificate2 identity)
+        {
+            var pkcs = identity.Export(X509ContentType.Pkcs12);
+            try { return X509CertificateLoader.LoadPkcs12(pkcs, null); } finally { CryptographicOperations.ZeroMemory(pkcs); }
+        }
+
+        protected override void Dispose(bool disposing) { base.Dispose(disposing); if (disposing) Certificate.Dispose(); }
     }
 
     /// <summary>
@@ -28,11 +46,11 @@ public static class DesktopChannel
         Func<string, CancellationToken, Task<bool>> consent, CancellationToken ct, Uri? endpoint = null)
     {
         var socket = await RelayConnection.OpenAsync("host", Guid.NewGuid().ToString("N"), Security.NewSecret(), ct, endpoint, identity);
-        var ssl = await PairAsync(socket, ct);
+        var ssl = new HostStream(await PairAsync(socket, ct), identity.Certificate);
         var wire = new Wire(ssl, ct);
         try
         {
-            await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificate = identity.Certificate }, ct);
+            await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificate = ssl.Certificate }, ct);
             var nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
             await wire.SendAsync(new Packet("auth_challenge", credential?.Salt, null, nonce) { Code = credential?.Iterations ?? 0 }, ct);
             var answer = await wire.ReadAsync(ct);
@@ -61,7 +79,7 @@ public static class DesktopChannel
     {
         var online = await RelayConnection.ResolveAsync(deviceId, ct, endpoint);
         trust?.Invoke(online.Fingerprint);
-        var ssl = await PairAsync(await RelayConnection.OpenByIdAsync(deviceId, online.SessionId, ct, endpoint, targetFingerprint: online.Fingerprint), ct);
+        var ssl = new SslStream(await PairAsync(await RelayConnection.OpenByIdAsync(deviceId, online.SessionId, ct, endpoint, targetFingerprint: online.Fingerprint), ct));
         var wire = new Wire(ssl, ct);
         try
         {

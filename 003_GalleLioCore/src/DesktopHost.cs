@@ -20,7 +20,8 @@ public static class DesktopHost
         var notices = new OrderedInputSender(packet => wire.SendAsync(packet, token));
         void Notify(Packet packet) => _ = notices.Enqueue(packet);
         var destination = agent as IClipboardFileDestination;
-        var received = new FileStore(Path.Combine(cache, "Recebidos"));
+        // Disposed with the session, so a transfer cut by its end leaves no partial file.
+        using var received = new FileStore(Path.Combine(cache, "Recebidos"));
         var files = new FileReceiver(received, wire, token, Notify,
             path => destination?.ChooseDestinationAsync([new ClipboardFile(path)]) ?? Task.CompletedTask);
         using var clipboard = new ClipboardSession(wire, agent, new OutgoingTransfers(token), cache, token, Notify)

@@ -17,10 +17,13 @@ namespace GalleLio.Stubs;
 
 public static class RelayApp
 {
-    /// <summary>A host waiting for its partner; the side that joins takes it out of the registry.</summary>
-    sealed class Waiting(WebSocket socket, string sessionId, string? fingerprint)
+    /// <summary>
+    /// A host waiting for its partner; the side that joins takes it out of the registry. It is
+    /// registered before its upgrade is answered, so Socket completes once that is done.
+    /// </summary>
+    sealed class Waiting(string sessionId, string? fingerprint)
     {
-        public readonly WebSocket Socket = socket;
+        public readonly TaskCompletionSource<WebSocket> Socket = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public readonly string SessionId = sessionId;
         public readonly string? Fingerprint = fingerprint;
         public readonly TaskCompletionSource<WebSocket> Partner = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -56,16 +59,19 @@ public static class RelayApp
                     fingerprint = Prove(device, id, token, Header("Certificate"), Header("Stamp"), Header("Proof"));
                     if (fingerprint is null) { context.Response.StatusCode = 403; return; }
                 }
-                var host = new Waiting(await context.WebSockets.AcceptWebSocketAsync(), id, fingerprint);
+                var host = new Waiting(id, fingerprint);
+                // Registered first: a join sent as soon as the host's upgrade is answered finds it.
                 if (fingerprint is not null) devices[device] = host; else codes[(id, token)] = host;
+                var accepted = await context.WebSockets.AcceptWebSocketAsync();
+                host.Socket.SetResult(accepted);
                 var first = new byte[65536];
-                var receive = host.Socket.ReceiveAsync(first.AsMemory(), context.RequestAborted).AsTask();
+                var receive = accepted.ReceiveAsync(first.AsMemory(), context.RequestAborted).AsTask();
                 await Task.WhenAny(receive, host.Partner.Task);
                 // A host that leaves before anyone joins is taken out, unless a joiner took it first.
                 if (!host.Partner.Task.IsCompleted &&
                     (fingerprint is not null ? devices.TryRemove(new(device, host)) : codes.TryRemove(new((id, token), host))))
                     return;
-                await ForwardAsync(host.Socket, await host.Partner.Task, receive, first, context.RequestAborted);
+                await ForwardAsync(accepted, await host.Partner.Task, receive, first, context.RequestAborted);
                 return;
             }
             Waiting? waiting = null;
@@ -75,12 +81,13 @@ public static class RelayApp
                 devices.TryRemove(new(device, online))) waiting = online;
             if (waiting is null) { context.Response.StatusCode = 404; return; }
             var socket = await context.WebSockets.AcceptWebSocketAsync();
+            var partner = await waiting.Socket.Task;
             var paired = Encoding.UTF8.GetBytes("paired");
-            await waiting.Socket.SendAsync(paired, WebSocketMessageType.Text, true, context.RequestAborted);
+            await partner.SendAsync(paired, WebSocketMessageType.Text, true, context.RequestAborted);
             await socket.SendAsync(paired, WebSocketMessageType.Text, true, context.RequestAborted);
             waiting.Partner.SetResult(socket);
             var buffer = new byte[65536];
-            await ForwardAsync(socket, waiting.Socket, socket.ReceiveAsync(buffer.AsMemory(), context.RequestAborted).AsTask(), buffer, context.RequestAborted);
+            await ForwardAsync(socket, partner, socket.ReceiveAsync(buffer.AsMemory(), context.RequestAborted).AsTask(), buffer, context.RequestAborted);
         });
 
         static Account? Find(ConcurrentDictionary<string, Account> accounts, string email, string password) =>

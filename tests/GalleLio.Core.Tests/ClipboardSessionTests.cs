@@ -9,14 +9,19 @@ public sealed class ClipboardSessionTests : IAsyncLifetime
 {
     sealed class Side(Wire wire, string cache)
     {
+        public readonly Wire Wire = wire;
         public readonly MemoryClipboardAgent Agent = new();
         public readonly List<Packet> Rows = [];
+        /// <summary>Sees each row as it is made, on the thread that makes it.</summary>
+        public Action<Packet>? OnRow;
+        public OutgoingTransfers Outgoing = null!;
         public ClipboardSession Session = null!;
         public Task Reader = Task.CompletedTask;
         public void Start(CancellationToken ct)
         {
-            Session = new ClipboardSession(wire, Agent, new OutgoingTransfers(ct), cache, ct, packet => { lock (Rows) Rows.Add(packet); });
-            Reader = Task.Run(async () => { while (!ct.IsCancellationRequested) await Session.HandleAsync(await wire.ReadAsync(ct)); });
+            Outgoing = new OutgoingTransfers(ct);
+            Session = new ClipboardSession(Wire, Agent, Outgoing, cache, ct, packet => { lock (Rows) Rows.Add(packet); OnRow?.Invoke(packet); });
+            Reader = Task.Run(async () => { while (!ct.IsCancellationRequested) await Session.HandleAsync(await Wire.ReadAsync(ct)); });
         }
     }
 
@@ -108,6 +113,9 @@ public sealed class ClipboardSessionTests : IAsyncLifetime
     public async Task Flat_content_is_refused_unless_asked_for_or_allowed()
     {
         technician.Agent.Content = new ClipboardContent(Files: [scratch.File("a.txt", "a")]);
+        // An older selection left open on the host: the refusal still answers this push.
+        await technician.Wire.SendAsync(new Packet("clipboard_selection", null, System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new[] { new FileOffer("f0", "velho.txt", 5) }),
+            null, 5, null, 0, 0, 0, false, "antiga"), stop.Token);
         await Assert.ThrowsAsync<IOException>(() => technician.Session.PushAsync(flat: true));
         host.Session.FlatAllowed = true;
         Assert.True(await technician.Session.PushAsync(flat: true));
@@ -128,17 +136,23 @@ public sealed class ClipboardSessionTests : IAsyncLifetime
         var big = scratch.File("grande.bin", new string('g', 4_000_000));
         var small = scratch.File("pequeno.txt", "p");
         technician.Agent.Content = new ClipboardContent(Files: [small, big]);
-        var pushing = technician.Session.PushAsync();
-        string id;
-        while (true)
-        {
-            lock (technician.Rows) { var row = technician.Rows.FirstOrDefault(r => r.Name == "grande.bin" && r.Text == "Na fila"); if (row is not null) { id = row.Id!; break; } }
-            await Task.Delay(1);
-        }
-        await technician.Session.CancelFileAsync(id);
-        Assert.True(await pushing);
+        // Cancelled as its row is queued, before any file of the selection is sent.
+        string id = "";
+        technician.OnRow = row => { if (row.Name == "grande.bin" && row.Text == "Na fila") { id = row.Id!; _ = technician.Session.CancelFileAsync(id); } };
+        Assert.True(await technician.Session.PushAsync());
         Assert.Equal(["pequeno.txt"], host.Agent.Content.Files!.Select(Path.GetFileName));
         Assert.Contains(host.Rows, row => row.Id == id && row.Text == "Cancelado");
         Assert.Contains(technician.Rows, row => row.Id == id && row.Text == "Cancelado");
+    }
+
+    [Fact]
+    public async Task A_push_cancelled_by_the_sender_ends_the_receiver_rows()
+    {
+        technician.Agent.Content = new ClipboardContent(Files: [scratch.File("grande.bin", new string('g', 4_000_000))]);
+        // The whole send is cancelled as its first bytes go out.
+        technician.OnRow = row => { if (row.Text == "Enviando") technician.Outgoing.Cancel(); };
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => technician.Session.PushAsync());
+        await Eventually(() => host.Rows.Any(row => row.Name == "grande.bin" && row.Text == "Cancelado"));
+        Assert.Null(host.Agent.Content.Files);
     }
 }

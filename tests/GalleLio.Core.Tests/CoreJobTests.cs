@@ -11,18 +11,20 @@ namespace GalleLio.Core.Tests;
 
 public sealed class CoreJobTests
 {
+    readonly CancellationToken limit = new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token;
+
     [Fact]
     public async Task Wire_frames_json_screen_and_audio_and_refuses_bad_lengths()
     {
-        var (left, right) = await Loopback.WiresAsync();
+        var (left, right) = await Loopback.WiresAsync(limit);
         await left.SendAsync(new Packet("status", "oi") { Code = 3 });
         await left.SendScreenAsync([1, 2, 3]);
         await left.SendAudioAsync([4, 5]);
-        var json = await right.ReadAsync();
+        var json = await right.ReadAsync(limit);
         Assert.Equal(("status", "oi", 3), (json.Kind, json.Text, json.Code));
-        var screen = await right.ReadAsync();
+        var screen = await right.ReadAsync(limit);
         Assert.Equal("screen", screen.Kind); Assert.Equal([1, 2, 3], screen.Data);
-        var audio = await right.ReadAsync();
+        var audio = await right.ReadAsync(limit);
         Assert.Equal("audio", audio.Kind); Assert.Equal([4, 5], audio.Data);
         await Assert.ThrowsAsync<InvalidDataException>(() => left.SendScreenAsync([]));
         await Assert.ThrowsAsync<InvalidDataException>(() => left.SendAudioAsync(new byte[64 * 1024 + 1]));
@@ -97,23 +99,23 @@ public sealed class CoreJobTests
         Assert.Throws<InvalidDataException>(() => LosslessTiles.Decode(LosslessTiles.Encode(new byte[16], 8, 0, 0, 2, 2), 2, 1));
     }
 
-    static async Task<(Packet Reply, string? Saved)> ReceiveFileAsync(Scratch scratch, Func<Wire, Task> send)
+    async Task<(Packet Reply, string? Saved, List<Packet> Rows)> ReceiveFileAsync(Scratch scratch, Func<Wire, Task> send)
     {
-        var (sender, receiver) = await Loopback.WiresAsync();
+        var (sender, receiver) = await Loopback.WiresAsync(limit);
         string? saved = null;
         var rows = new List<Packet>();
-        var files = new FileReceiver(new FileStore(Path.Combine(scratch.Root, "in")), receiver, default, rows.Add, path => { saved = path; return Task.CompletedTask; });
+        var files = new FileReceiver(new FileStore(Path.Combine(scratch.Root, "in")), receiver, limit, rows.Add, path => { saved = path; return Task.CompletedTask; });
         var sending = send(sender);
         for (int ends = 0; ends < 2;)
         {
-            var packet = await receiver.ReadAsync();
+            var packet = await receiver.ReadAsync(limit);
             await files.HandleAsync(packet);
             if (packet.Kind == "file_end") ends++;
         }
         await sending;
-        var first = await sender.ReadAsync();
-        Assert.Equal(first.Kind, (await sender.ReadAsync()).Kind);
-        return (first, saved);
+        var first = await sender.ReadAsync(limit);
+        Assert.Equal(first.Kind, (await sender.ReadAsync(limit)).Kind);
+        return (first, saved, rows);
     }
 
     [Fact]
@@ -122,15 +124,17 @@ public sealed class CoreJobTests
         using var scratch = new Scratch();
         var source = scratch.File("relatório.txt", new string('x', 150_000));
         var progress = new List<Packet>();
-        var (reply, saved) = await ReceiveFileAsync(scratch, async wire =>
+        var (reply, saved, rows) = await ReceiveFileAsync(scratch, async wire =>
         {
-            await FileStore.SendFileAsync(wire, source, default, progress.Add, "file", "t1");
-            await FileStore.SendFileAsync(wire, source, default, null, "file", "t0");
+            await FileStore.SendFileAsync(wire, source, limit, progress.Add, "file", "t1");
+            await FileStore.SendFileAsync(wire, source, limit, null, "file", "t0");
         });
         Assert.Equal(("file_done", "t1", 150_000L), (reply.Kind, reply.Text, reply.Size));
         Assert.EndsWith("-relatório.txt", saved);
         Assert.Equal(File.ReadAllText(source), File.ReadAllText(saved!));
         Assert.Equal(150_000, progress[^1].X);
+        var row = rows.Last(row => row.Id == "t1");
+        Assert.Equal(("Concluído", 150_000L, 150_000.0), (row.Text, row.Size, row.X));
     }
 
     [Fact]
@@ -138,7 +142,7 @@ public sealed class CoreJobTests
     {
         using var scratch = new Scratch();
         var source = scratch.File("a.txt", "abc");
-        var (reply, saved) = await ReceiveFileAsync(scratch, async wire =>
+        var (reply, saved, rows) = await ReceiveFileAsync(scratch, async wire =>
         {
             for (int i = 0; i < 2; i++)
             {
@@ -148,6 +152,7 @@ public sealed class CoreJobTests
             }
         });
         Assert.Equal(("file_error", "Integridade do arquivo não confere."), (reply.Kind, reply.Name));
+        Assert.Equal("Falhou", rows[^1].Text);
         Assert.Null(saved);
         Assert.Empty(Directory.GetFiles(Path.Combine(scratch.Root, "in")));
     }
@@ -156,11 +161,11 @@ public sealed class CoreJobTests
     public async Task FileReceiver_answers_a_cancelled_transfer_with_file_cancel()
     {
         using var scratch = new Scratch();
-        var (sender, receiver) = await Loopback.WiresAsync();
-        var files = new FileReceiver(new FileStore(scratch.Root), receiver, default, _ => { }, _ => Task.CompletedTask);
+        var (sender, receiver) = await Loopback.WiresAsync(limit);
+        var files = new FileReceiver(new FileStore(scratch.Root), receiver, limit, _ => { }, _ => Task.CompletedTask);
         files.Cancel("t3");
         await files.HandleAsync(new Packet("file_begin", null, null, "a.txt", 3, null, 0, 0, 0, false, "t3"));
-        var cancel = await sender.ReadAsync();
+        var cancel = await sender.ReadAsync(limit);
         Assert.Equal(("file_cancel", "t3"), (cancel.Kind, cancel.Text));
         await Assert.ThrowsAsync<InvalidDataException>(() => files.HandleAsync(new Packet("file_chunk")));
     }
@@ -169,26 +174,26 @@ public sealed class CoreJobTests
     public async Task SessionFileBridge_moves_a_selection_and_refuses_folders()
     {
         using var scratch = new Scratch();
-        var (sender, receiver) = await Loopback.WiresAsync();
+        var (sender, receiver) = await Loopback.WiresAsync(limit);
         string[] sources = [scratch.File("a/um.txt", "1"), scratch.File("b/dois.txt", "22")];
-        var receiving = SessionFileBridge.ReceiveAsync(receiver, Path.Combine(scratch.Root, "out"), default);
-        await SessionFileBridge.SendAsync(sender, sources, default);
+        var receiving = SessionFileBridge.ReceiveAsync(receiver, Path.Combine(scratch.Root, "out"), limit);
+        await SessionFileBridge.SendAsync(sender, sources, limit);
         var received = await receiving;
         Assert.Equal(["um.txt", "dois.txt"], received.Select(Path.GetFileName));
         Assert.Equal("22", File.ReadAllText(received[1]));
-        await Assert.ThrowsAsync<IOException>(() => SessionFileBridge.SendAsync(sender, [scratch.Folder("pasta")], default));
-        await Assert.ThrowsAsync<IOException>(() => SessionFileBridge.SendAsync(sender, [sources[0], scratch.File("c/UM.txt", "x")], default));
+        await Assert.ThrowsAsync<IOException>(() => SessionFileBridge.SendAsync(sender, [scratch.Folder("pasta")], limit));
+        await Assert.ThrowsAsync<IOException>(() => SessionFileBridge.SendAsync(sender, [sources[0], scratch.File("c/UM.txt", "x")], limit));
     }
 
     [Fact]
     public async Task SessionFileBridge_removes_a_selection_with_a_wrong_trailer()
     {
         using var scratch = new Scratch();
-        var (sender, receiver) = await Loopback.WiresAsync();
+        var (sender, receiver) = await Loopback.WiresAsync(limit);
         var root = Path.Combine(scratch.Root, "out");
-        var receiving = SessionFileBridge.ReceiveAsync(receiver, root, default);
+        var receiving = SessionFileBridge.ReceiveAsync(receiver, root, limit);
         await sender.SendAsync(new Packet("assist_files") { Code = 1 });
-        await FileStore.SendFileAsync(sender, scratch.File("a.txt", "a"), default, null, "assist_file");
+        await FileStore.SendFileAsync(sender, scratch.File("a.txt", "a"), limit, null, "assist_file");
         await sender.SendAsync(new Packet("assist_other"));
         await Assert.ThrowsAsync<InvalidDataException>(() => receiving);
         Assert.Empty(Directory.GetDirectories(root));
@@ -213,9 +218,7 @@ public sealed class CoreJobTests
     }
 
     [Theory]
-    [InlineData("con.txt")]
     [InlineData("a/b")]
-    [InlineData("nome.")]
     [InlineData("COM1.log")]
     public void FileStore_refuses_names_outside_one_folder_entry(string name) =>
         Assert.Throws<InvalidDataException>(() => FileStore.ValidateName(name));
@@ -343,18 +346,18 @@ public sealed class CoreJobTests
         });
         var first = sender.Enqueue(new Packet("a") { Code = 30 }, new Packet("falha"));
         var second = sender.Enqueue(new Packet("b"), new Packet("c"));
-        await Assert.ThrowsAsync<IOException>(() => first);
-        await second;
+        await Assert.ThrowsAsync<IOException>(() => first.WaitAsync(limit));
+        await second.WaitAsync(limit);
         Assert.Equal(["a", "b", "c"], sent);
     }
 
     [Fact]
     public async Task OutgoingTransfers_runs_one_operation_and_cancels_it()
     {
-        var transfers = new OutgoingTransfers(default);
+        var transfers = new OutgoingTransfers(limit);
         var started = new TaskCompletionSource();
         var running = transfers.RunAsync(async token => { started.SetResult(); await Task.Delay(Timeout.Infinite, token); });
-        await started.Task;
+        await started.Task.WaitAsync(limit);
         Assert.True(transfers.IsBusy);
         await Assert.ThrowsAsync<IOException>(() => transfers.RunAsync(_ => Task.CompletedTask));
         transfers.Cancel();

@@ -61,7 +61,8 @@ public sealed class DesktopSessionTests(RelayFixture relay) : IDisposable
         }
         await sending;
         Assert.Equal("Ferramentas indisponíveis neste computador.", status.Text);
-        Assert.Equal((0.25, 0.5), ((await inputs.Task).X, (await inputs.Task).Y));
+        var input = await inputs.Task.WaitAsync(stop.Token);
+        Assert.Equal((0.25, 0.5), (input.X, input.Y));
         Assert.Equal("conteúdo", File.ReadAllText(Path.Combine(scratch.Root, "host", "Recebidos", done.Name!)));
         technician.Dispose();
         await session.WaitAsync(stop.Token);
@@ -93,7 +94,7 @@ public sealed class DesktopSessionTests(RelayFixture relay) : IDisposable
         var asked = new TaskCompletionSource<string>();
         var (identity, hosting) = await OnlineAsync(new PasswordAttemptGate(), (who, _) => { asked.SetResult(who); return Task.FromResult(false); });
         var error = await Assert.ThrowsAsync<UnauthorizedAccessException>(() => DesktopChannel.JoinAsync(identity.Id, null, "Ana (suporte)", null, stop.Token, relay.Endpoint));
-        Assert.Equal(("Acesso recusado no computador.", "Ana (suporte)"), (error.Message, await asked.Task));
+        Assert.Equal(("Acesso recusado no computador.", "Ana (suporte)"), (error.Message, await asked.Task.WaitAsync(stop.Token)));
         Assert.Null(await hosting);
     }
 }

@@ -8,26 +8,28 @@ namespace GalleLio.Core.Tests;
 [Collection("relay")]
 public sealed class RelayTests(RelayFixture relay)
 {
+    readonly CancellationToken limit = new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token;
+
     [Fact]
     public async Task The_clock_follows_the_relay_date()
     {
         try
         {
             RelayConnection.TestClockSkew = TimeSpan.FromHours(-1);
-            await RelayConnection.SyncClockAsync(relay.Endpoint, default, force: true);
+            await RelayConnection.SyncClockAsync(relay.Endpoint, limit, force: true);
             Assert.InRange(RelayConnection.ClockOffset.TotalMinutes, 59, 61);
             Assert.InRange((RelayConnection.ServerNow() - DateTimeOffset.UtcNow).TotalSeconds, -3, 3);
         }
         finally { RelayConnection.TestClockSkew = TimeSpan.Zero; RelayConnection.ResetClock(); }
     }
 
-    static async Task CrossAsync(WebSocket left, WebSocket right)
+    async Task CrossAsync(WebSocket left, WebSocket right)
     {
         var buffer = new byte[16];
-        await left.SendAsync("oi"u8.ToArray(), WebSocketMessageType.Binary, true, default);
-        Assert.Equal(2, (await right.ReceiveAsync(buffer, default)).Count);
-        await right.SendAsync("olá"u8.ToArray(), WebSocketMessageType.Binary, true, default);
-        Assert.Equal("olá", System.Text.Encoding.UTF8.GetString(buffer, 0, (await left.ReceiveAsync(buffer, default)).Count));
+        await left.SendAsync("oi"u8.ToArray(), WebSocketMessageType.Binary, true, limit);
+        Assert.Equal(2, (await right.ReceiveAsync(buffer, limit)).Count);
+        await right.SendAsync("olá"u8.ToArray(), WebSocketMessageType.Binary, true, limit);
+        Assert.Equal("olá", System.Text.Encoding.UTF8.GetString(buffer, 0, (await left.ReceiveAsync(buffer, limit)).Count));
     }
 
     [Fact]
@@ -36,39 +38,39 @@ public sealed class RelayTests(RelayFixture relay)
         using var scratch = new Scratch();
         using var identity = DeviceIdentity.LoadOrCreate(Path.Combine(scratch.Root, "id.json"), data => data.ToArray(), data => data.ToArray());
         var session = Guid.NewGuid().ToString("N");
-        using var host = await RelayConnection.OpenAsync("host", session, Security.NewSecret(), default, relay.Endpoint, identity);
-        var online = await RelayConnection.ResolveAsync(identity.DisplayId, default, relay.Endpoint);
+        using var host = await RelayConnection.OpenAsync("host", session, Security.NewSecret(), limit, relay.Endpoint, identity);
+        var online = await RelayConnection.ResolveAsync(identity.DisplayId, limit, relay.Endpoint);
         Assert.Equal((session, Security.Fingerprint(identity.Certificate)), (online.SessionId, online.Fingerprint));
-        using var technician = await RelayConnection.OpenByIdAsync(identity.Id, online.SessionId, default, relay.Endpoint, targetFingerprint: online.Fingerprint);
-        await RelayConnection.ExpectAsync(host, "paired", default);
-        await RelayConnection.ExpectAsync(technician, "paired", default);
+        using var technician = await RelayConnection.OpenByIdAsync(identity.Id, online.SessionId, limit, relay.Endpoint, targetFingerprint: online.Fingerprint);
+        await RelayConnection.ExpectAsync(host, "paired", limit);
+        await RelayConnection.ExpectAsync(technician, "paired", limit);
         await CrossAsync(technician, host);
-        await Assert.ThrowsAsync<IOException>(() => RelayConnection.ResolveAsync(identity.Id, default, relay.Endpoint));
+        await Assert.ThrowsAsync<IOException>(() => RelayConnection.ResolveAsync(identity.Id, limit, relay.Endpoint));
     }
 
     [Fact]
     public async Task A_host_and_a_join_meet_by_code()
     {
         var (id, secret) = (Guid.NewGuid().ToString("N"), Security.NewSecret());
-        using var host = await RelayConnection.OpenAsync("host", id, secret, default, relay.Endpoint);
-        using var join = await RelayConnection.OpenAsync("join", id, secret, default, relay.Endpoint);
-        await RelayConnection.ExpectAsync(host, "paired", default);
-        await RelayConnection.ExpectAsync(join, "paired", default);
+        using var host = await RelayConnection.OpenAsync("host", id, secret, limit, relay.Endpoint);
+        using var join = await RelayConnection.OpenAsync("join", id, secret, limit, relay.Endpoint);
+        await RelayConnection.ExpectAsync(host, "paired", limit);
+        await RelayConnection.ExpectAsync(join, "paired", limit);
         await CrossAsync(host, join);
     }
 
     [Fact]
     public async Task The_relay_refuses_unknown_devices_wrong_fingerprints_and_other_servers()
     {
-        await Assert.ThrowsAsync<IOException>(() => RelayConnection.ResolveAsync("999 999 999 999", default, relay.Endpoint));
-        await Assert.ThrowsAsync<WebSocketException>(() => RelayConnection.OpenByIdAsync("999999999999", Guid.NewGuid().ToString("N"), default, relay.Endpoint));
+        await Assert.ThrowsAsync<IOException>(() => RelayConnection.ResolveAsync("999 999 999 999", limit, relay.Endpoint));
+        await Assert.ThrowsAsync<WebSocketException>(() => RelayConnection.OpenByIdAsync("999999999999", Guid.NewGuid().ToString("N"), limit, relay.Endpoint));
         using var scratch = new Scratch();
         using var identity = DeviceIdentity.LoadOrCreate(Path.Combine(scratch.Root, "id.json"), data => data.ToArray(), data => data.ToArray());
         var session = Guid.NewGuid().ToString("N");
-        using var host = await RelayConnection.OpenAsync("host", session, Security.NewSecret(), default, relay.Endpoint, identity);
-        await Assert.ThrowsAsync<WebSocketException>(() => RelayConnection.OpenByIdAsync(identity.Id, session, default, relay.Endpoint, targetFingerprint: new string('0', 64)));
-        Assert.Equal(session, (await RelayConnection.ResolveAsync(identity.Id, default, relay.Endpoint)).SessionId);
-        await Assert.ThrowsAsync<ArgumentException>(() => RelayConnection.OpenAsync("host", session, Security.NewSecret(), default, new Uri("ws://192.0.2.1/relay")));
+        using var host = await RelayConnection.OpenAsync("host", session, Security.NewSecret(), limit, relay.Endpoint, identity);
+        await Assert.ThrowsAsync<WebSocketException>(() => RelayConnection.OpenByIdAsync(identity.Id, session, limit, relay.Endpoint, targetFingerprint: new string('0', 64)));
+        Assert.Equal(session, (await RelayConnection.ResolveAsync(identity.Id, limit, relay.Endpoint)).SessionId);
+        await Assert.ThrowsAsync<ArgumentException>(() => RelayConnection.OpenAsync("host", session, Security.NewSecret(), limit, new Uri("ws://192.0.2.1/relay")));
         Assert.Throws<InvalidDataException>(() => LicensingApi.Base(new Uri("ws://192.0.2.1/relay")));
     }
 
