@@ -56,6 +56,13 @@ public partial class MainWindow : Window
   private OrderedInputSender? input;
   private string monitorId = "";
   private readonly Dictionary<string, string> sentFiles = [];
+  // Sent files cancelled by their rows, and the one being sent now.
+  private readonly HashSet<string> cancelledFiles = [];
+  private string? activeFile;
+  /// <summary>The session's licence, given back when it ends.</summary>
+  private (string Token, LicenseLease Lease)? license;
+  /// <summary>Set when this session's sound output failed: the sound stays off, the session goes on.</summary>
+  private bool soundFailed;
 
   public MainWindow()
   {
@@ -69,6 +76,9 @@ public partial class MainWindow : Window
     Closing += (_, e) => { if (exiting) return; e.Cancel = true; Hide(); };
     Closed += (_, _) => { refresh.Stop(); Disconnect(); sidebar.Dispose(); audio.Dispose(); tray.Dispose(); };
     refresh.Tick += (_, _) => ShowAccess();
+    Loaded += (_, _) => WindowWorkArea.Fit(this, 720);
+    DpiChanged += (_, _) => WindowWorkArea.Fit(this, 720);
+    VersionText.Text = "Versão " + Updater.CurrentText;
   }
 
   public void ShowPanel()
@@ -118,7 +128,7 @@ public partial class MainWindow : Window
     var status = MachineAccess.Status();
     AccessState.Text = !MachineAccess.Enabled ? "Acesso instalado desativado."
       : status is null ? "Acesso instalado ativado; aguardando o serviço."
-      : status.Message + (status.Connected ? " (técnico conectado)" : "");
+      : status.Message;
   }
 
   private void ShowId_Click(object sender, RoutedEventArgs e)
@@ -162,21 +172,25 @@ public partial class MainWindow : Window
 
   private void Account_Click(object sender, RoutedEventArgs e) => Run(async () =>
   {
-    if (login is not null)
-    {
-      if (SavedTechnicianLogin.Load() is { } saved) await LicensingApi.Forget(saved.Secret, MachineIdentity.Read(), RelayAddress.Endpoint);
-      SavedTechnicianLogin.Clear();
-      login = null;
-    }
-    else
-    {
-      var window = new AccountWindow(MachineIdentity.Read(), SavedTechnicianLogin.Load()?.Email) { Owner = this };
-      if (window.ShowDialog() != true) return;
-      login = window.Result;
-      if (login.RefreshToken is { } secret) new SavedTechnicianLogin(login.Profile.Email, secret).Save();
-    }
+    if (login is null) { SignIn(); return; }
+    if (SavedTechnicianLogin.Load() is { } saved) await LicensingApi.Forget(saved.Secret, MachineIdentity.Read(), RelayAddress.Endpoint);
+    SavedTechnicianLogin.Clear();
+    login = null;
     ShowAccount();
   });
+
+  /// <summary>The account window; false when the technician did not sign in.</summary>
+  private bool SignIn()
+  {
+    var window = new AccountWindow(MachineIdentity.Read(), SavedTechnicianLogin.Load()?.Email) { Owner = this };
+    if (window.ShowDialog() != true) return false;
+    login = window.Result;
+    // Without "Manter conectado", an older saved sign-in is not resumed at the next start either.
+    if (login.RefreshToken is { } secret) new SavedTechnicianLogin(login.Profile.Email, secret).Save();
+    else SavedTechnicianLogin.Clear();
+    ShowAccount();
+    return true;
+  }
 
   private void Logo_Click(object sender, RoutedEventArgs e) => Run(() =>
   {
@@ -206,37 +220,41 @@ public partial class MainWindow : Window
   private void ConnectId_Click(object sender, RoutedEventArgs e) => Run(() => ConnectAsync(RemoteId.Text, "Computador " + RemoteId.Text.Trim(), null));
 
   /// <summary>
-  /// A computer of a room is checked against the fingerprint the room keeps (remembered at the
+  /// Giving support needs the technician's account and a licence lease for the computer. A
+  /// computer of a room is checked against the fingerprint the room keeps (remembered at the
   /// first connection); a saved password only goes to the computer it was saved for.
   /// </summary>
   private async Task ConnectAsync(string deviceId, string name, string? roomId)
   {
     if (wire is not null) throw new InvalidOperationException("Desconecte a sessão atual antes de conectar a outro computador.");
     deviceId = DeviceIdentity.NormalizeId(deviceId);
+    if (login is null && !SignIn()) return;
+    var account = login!;
     var saved = passwords.Get(deviceId);
     var ask = new ConnectionPasswordWindow(name, saved) { Owner = this };
     if (ask.ShowDialog() != true) return;
     string? password = ask.ConnectionPassword.Length > 0 ? ask.ConnectionPassword : null, fingerprint = null;
+    (string Token, LicenseLease Lease) held = (account.Token, await LicensingApi.Acquire(account.Token, MachineIdentity.Read(), deviceId, RelayAddress.Endpoint));
     var stop = new CancellationTokenSource();
     Feedback.Text = password is null ? "Aguardando a permissão de quem está no computador…" : "Conectando…";
     Wire connected;
     try
     {
-      connected = await DesktopChannel.JoinAsync(deviceId, password, login?.Profile.Name ?? Environment.UserName, pin =>
+      connected = await DesktopChannel.JoinAsync(deviceId, password, account.Profile.Name, pin =>
       {
         fingerprint = pin;
         if (roomId is not null) new RoomStore(RoomsPath).RememberFingerprint(roomId, deviceId, pin);
         if (password is not null && password == saved?.Password && !string.Equals(saved.Fingerprint, pin, StringComparison.OrdinalIgnoreCase))
           throw new InvalidDataException("A identidade deste computador mudou. Confirme com o cliente antes de usar a senha salva.");
-      }, stop.Token, RelayAddress.Endpoint);
+      }, stop.Token, RelayAddress.Endpoint, held.Token, held.Lease.Id);
     }
-    catch { stop.Dispose(); throw; }
+    catch { stop.Dispose(); _ = ReleaseAsync(held); throw; }
     if (password is not null)
     {
       if (ask.RememberPassword) passwords.Save(deviceId, password, fingerprint!);
       else passwords.Remove(deviceId);
     }
-    StartSession(connected, stop);
+    StartSession(connected, stop, held);
     Feedback.Text = "Conectado a " + name + ".";
     if (roomId is null && !new RoomStore(RoomsPath).Load().Any(room => room.Computers!.Any(c => c.DeviceId == deviceId)))
       new SaveDeviceWindow(RoomsPath, deviceId, name, fingerprint!) { Owner = this }.ShowDialog();
@@ -244,18 +262,55 @@ public partial class MainWindow : Window
 
   // The session ---------------------------------------------------------------------------------
 
-  private void StartSession(Wire connected, CancellationTokenSource stop)
+  private void StartSession(Wire connected, CancellationTokenSource stop, (string Token, LicenseLease Lease) held)
   {
     wire = connected;
     sessionStop = stop;
+    license = held;
+    soundFailed = false;
     outgoing = new OutgoingTransfers(stop.Token);
     clipboard = new ClipboardSession(connected, new WpfClipboard(Dispatcher), outgoing, Path.Combine(Folder, "Sessao"), stop.Token, packet => Dispatcher.InvokeAsync(() => Row(packet)));
+    // A file received from the remote clipboard opens where it was saved; a package's row shows its folder's name.
+    clipboard.IncomingFinished += (name, path) =>
+    {
+      if (path is null) return;
+      var shown = FolderPackage.IsPackage(path) ? name[..^FolderPackage.Suffix.Length] + " (pasta)" : name;
+      Dispatcher.InvokeAsync(() => transfers.FirstOrDefault(row => row.Name == shown && row.Direction == "Recebendo" && !row.IsFinished)?.SetLocation(path));
+    };
     input = new OrderedInputSender(packet => connected.SendAsync(packet, stop.Token));
     SessionTools.IsEnabled = true;
     sidebarOpen = false;
-    sidebar.MoveTo(0);
+    sidebar.MoveTo(76);
     Screen.Focus();
     _ = Task.Run(() => ReadAsync(connected, clipboard, stop.Token));
+    _ = KeepLicenseAsync(connected, held, stop.Token);
+  }
+
+  /// <summary>
+  /// Renews the session's licence at half of the lease's term while the session runs; a passing
+  /// network fault is tried again at the next beat, and a refusal ends the session with its message.
+  /// </summary>
+  private async Task KeepLicenseAsync(Wire connected, (string Token, LicenseLease Lease) held, CancellationToken ct)
+  {
+    var period = TimeSpan.FromSeconds(Math.Max(10, (held.Lease.Expires - RelayConnection.ServerNow()).TotalSeconds / 2));
+    try
+    {
+      while (true)
+      {
+        await Task.Delay(period, ct);
+        try { if (!await LicensingApi.Heartbeat(held.Token, held.Lease.Id, RelayAddress.Endpoint, ct)) throw new IOException("A licença desta sessão não foi renovada."); }
+        catch (Exception error) when (error is HttpRequestException or TaskCanceledException && !ct.IsCancellationRequested) { DiagnosticLog.Error("Renovar licença", error); }
+      }
+    }
+    catch (IOException error) { if (wire == connected) { Disconnect(); Feedback.Text = error.Message; } }
+    catch (OperationCanceledException) { }
+  }
+
+  /// <summary>Gives a licence back; when that fails, the lease lapses on its own.</summary>
+  private static async Task ReleaseAsync((string Token, LicenseLease Lease) held)
+  {
+    try { await LicensingApi.Release(held.Token, held.Lease.Id, RelayAddress.Endpoint); }
+    catch (Exception error) when (error is IOException or HttpRequestException or TaskCanceledException) { DiagnosticLog.Error("Liberar licença", error); }
   }
 
   /// <summary>Every packet of the host until the channel closes; painting happens on the UI thread.</summary>
@@ -275,9 +330,12 @@ public partial class MainWindow : Window
             if (refresh) await connected.SendAsync(new Packet(ScreenUpdate.RefreshKind), ct);
             break;
           case "audio":
+            if (soundFailed) break;
             var samples = new short[(packet.Data!.Length - 4) / 2];
             Buffer.BlockCopy(packet.Data, 4, samples, 0, samples.Length * 2);
-            audio.Play(samples, BitConverter.ToInt32(packet.Data, 0));
+            // No sound output silences the sound, not the session.
+            try { audio.Play(samples, BitConverter.ToInt32(packet.Data, 0)); }
+            catch (IOException error) { soundFailed = true; DiagnosticLog.Error("Som da sessão", error); }
             break;
           case "status": _ = Dispatcher.InvokeAsync(() => Feedback.Text = packet.Text); break;
           // The host's rows say receiving for what this side sends, and the reverse.
@@ -303,7 +361,8 @@ public partial class MainWindow : Window
     clipboard!.Dispose();
     wire.Dispose();
     sessionStop.Dispose();
-    wire = null; clipboard = null; outgoing = null; input = null; sessionStop = null;
+    if (license is { } held) _ = ReleaseAsync(held);
+    wire = null; clipboard = null; outgoing = null; input = null; sessionStop = null; license = null;
     view.Clear(Screen);
     Screen.Source = null;
     Stats.Text = "";
@@ -314,7 +373,7 @@ public partial class MainWindow : Window
 
   private void Disconnect_Click(object sender, RoutedEventArgs e) => Disconnect();
 
-  private void Sidebar_Click(object sender, RoutedEventArgs e) => sidebar.MoveTo((sidebarOpen = !sidebarOpen) ? 270 : 0);
+  private void Sidebar_Click(object sender, RoutedEventArgs e) => sidebar.MoveTo((sidebarOpen = !sidebarOpen) ? 270 : 76);
 
   private void Mute_Click(object sender, RoutedEventArgs e) => audio.Muted = Mute.IsChecked == true;
 
@@ -324,6 +383,8 @@ public partial class MainWindow : Window
     if (packet.Kind is not ("transfer" or "progress") || packet.Id is null) { if (packet.Kind == "status") Feedback.Text = packet.Text; return; }
     var item = transfers.FirstOrDefault(row => row.Id == packet.Id);
     if (item is null) transfers.Insert(0, item = new TransferItem(packet.Id) { TechnicianSession = true });
+    // A finished row stays as it ended: a late progress packet can't rewrite it.
+    else if (item.IsFinished) return;
     item.Update(packet);
   }
 
@@ -387,12 +448,34 @@ public partial class MainWindow : Window
     var dialog = new Microsoft.Win32.OpenFileDialog { Multiselect = true };
     if (dialog.ShowDialog(this) != true) return;
     var queue = outgoing;
-    foreach (var path in dialog.FileNames)
+    var files = dialog.FileNames.Select(path => (Path: path, Id: Guid.NewGuid().ToString("N"))).ToArray();
+    foreach (var (path, id) in files)
     {
-      var id = Guid.NewGuid().ToString("N");
       sentFiles[id] = "";
       Row(new Packet("transfer", "Na fila", null, Path.GetFileName(path), new FileInfo(path).Length, null, 0, 0, 1, false, id));
-      await queue.RunAsync(token => FileStore.SendFileAsync(connected, path, token, progress => Dispatcher.InvokeAsync(() => Row(progress with { Code = 1 })), "file", id));
+    }
+    foreach (var (path, id) in files)
+    {
+      // A row cancelled while queued is skipped; one cancelled while sent stops that file alone.
+      if (cancelledFiles.Contains(id)) continue;
+      bool started = false;
+      try
+      {
+        await queue.RunAsync(async token =>
+        {
+          activeFile = id; started = true;
+          try { await FileStore.SendFileAsync(connected, path, token, progress => Dispatcher.InvokeAsync(() => Row(progress with { Code = 1 })), "file", id); }
+          finally { activeFile = null; }
+        });
+      }
+      catch (OperationCanceledException) when (cancelledFiles.Contains(id)) { }
+      catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+      {
+        Row(new Packet("transfer", "Falhou", null, null, 0, null, 0, 0, 1, false, id));
+        Feedback.Text = error.Message;
+        // The host's receiver would stay mid-file and refuse the next ones: file_cancel frees it.
+        if (started) await connected.SendAsync(new Packet("file_cancel") { Id = id });
+      }
     }
   });
 
@@ -401,6 +484,8 @@ public partial class MainWindow : Window
     if ((sender as FrameworkElement)?.DataContext is not TransferItem item || wire is not { } connected) return;
     if (sentFiles.ContainsKey(item.Id))
     {
+      cancelledFiles.Add(item.Id);
+      if (activeFile != item.Id) { Row(new Packet("transfer", "Cancelado", null, null, 0, null, 0, 0, 1, false, item.Id)); return; }
       // The host drops the partial file and answers file_cancel.
       outgoing?.Cancel();
       await connected.SendAsync(new Packet("file_cancel") { Id = item.Id });

@@ -73,13 +73,15 @@ public static class DesktopChannel
 
     /// <summary>
     /// Joins a computer by its ID. trust sees the fingerprint the relay resolved and throws to
-    /// refuse it; with password null, the person at the computer is asked on behalf of who.
+    /// refuse it; with password null, the person at the computer is asked on behalf of who. The
+    /// technician's account token and licence lease, when given, go to the relay.
     /// </summary>
-    public static async Task<Wire> JoinAsync(string deviceId, string? password, string who, Action<string>? trust, CancellationToken ct, Uri? endpoint = null)
+    public static async Task<Wire> JoinAsync(string deviceId, string? password, string who, Action<string>? trust, CancellationToken ct, Uri? endpoint = null,
+        string? accountToken = null, string? licenseLease = null)
     {
         var online = await RelayConnection.ResolveAsync(deviceId, ct, endpoint);
         trust?.Invoke(online.Fingerprint);
-        var ssl = new SslStream(await PairAsync(await RelayConnection.OpenByIdAsync(deviceId, online.SessionId, ct, endpoint, targetFingerprint: online.Fingerprint), ct));
+        var ssl = new SslStream(await PairAsync(await RelayConnection.OpenByIdAsync(deviceId, online.SessionId, ct, endpoint, accountToken, licenseLease, online.Fingerprint), ct));
         var wire = new Wire(ssl, ct);
         try
         {

@@ -74,7 +74,29 @@ internal sealed class WindowsScreen : IScreenSource, IDisposable
         }
         var pixels = reuse.Length == duplication.Latest.Length ? reuse : new byte[duplication.Latest.Length];
         Buffer.BlockCopy(duplication.Latest, 0, pixels, 0, pixels.Length);
-        return new ScreenFrame(pixels, Monitor.Width, Monitor.Height, Monitor.Width, Monitor.Height, Surface.Bind(Monitor.Id), ScreenCursor.Arrow, 70);
+        return new ScreenFrame(pixels, Monitor.Width, Monitor.Height, Monitor.Width, Monitor.Height, Surface.Bind(Monitor.Id), CurrentCursor(), 70);
+    }
+
+    [StructLayout(LayoutKind.Sequential)] private struct CursorInfo { public int Size, Flags; public nint Handle; public int X, Y; }
+    [DllImport("user32.dll")] private static extern bool GetCursorInfo(ref CursorInfo info);
+    [DllImport("user32.dll")] private static extern nint LoadCursorW(nint instance, nint name);
+
+    /// <summary>The standard cursors' shared handles (IDC_ARROW…IDC_HELP), each with its ScreenCursor code.</summary>
+    private static readonly (nint Handle, byte Code)[] StandardCursors = new (int Id, byte Code)[]
+    {
+        (32512, ScreenCursor.Arrow), (32513, ScreenCursor.IBeam), (32514, ScreenCursor.Wait), (32515, ScreenCursor.Cross),
+        (32516, ScreenCursor.UpArrow), (32642, ScreenCursor.SizeNWSE), (32643, ScreenCursor.SizeNESW), (32644, ScreenCursor.SizeWE),
+        (32645, ScreenCursor.SizeNS), (32646, ScreenCursor.SizeAll), (32648, ScreenCursor.No), (32649, ScreenCursor.Hand),
+        (32650, ScreenCursor.AppStarting), (32651, ScreenCursor.Help),
+    }.Select(cursor => (LoadCursorW(0, cursor.Id), cursor.Code)).ToArray();
+
+    /// <summary>The shape of the cursor on the input desktop; one that is no standard cursor shows as the arrow.</summary>
+    private static byte CurrentCursor()
+    {
+        var info = new CursorInfo { Size = Marshal.SizeOf<CursorInfo>() };
+        if (!GetCursorInfo(ref info) || info.Handle == 0) return ScreenCursor.Arrow;
+        foreach (var (handle, code) in StandardCursors) if (handle == info.Handle) return code;
+        return ScreenCursor.Arrow;
     }
 
     public byte[] EncodeJpeg(byte[] bgra, int width, int height, int quality)
