@@ -270,12 +270,10 @@ public partial class MainWindow : Window
     soundFailed = false;
     outgoing = new OutgoingTransfers(stop.Token);
     clipboard = new ClipboardSession(connected, new WpfClipboard(Dispatcher), outgoing, Path.Combine(Folder, "Sessao"), stop.Token, packet => Dispatcher.InvokeAsync(() => Row(packet)));
-    // A file received from the remote clipboard opens where it was saved; a package's row shows its folder's name.
+    // A file received from the remote clipboard opens where it was saved.
     clipboard.IncomingFinished += (name, path) =>
     {
-      if (path is null) return;
-      var shown = FolderPackage.IsPackage(path) ? name[..^FolderPackage.Suffix.Length] + " (pasta)" : name;
-      Dispatcher.InvokeAsync(() => transfers.FirstOrDefault(row => row.Name == shown && row.Direction == "Recebendo" && !row.IsFinished)?.SetLocation(path));
+      if (path is not null) Dispatcher.InvokeAsync(() => transfers.FirstOrDefault(row => row.Name == ClipboardSession.RowName(name) && row.Direction == "Recebendo" && !row.IsFinished)?.SetLocation(path));
     };
     input = new OrderedInputSender(packet => connected.SendAsync(packet, stop.Token));
     SessionTools.IsEnabled = true;

@@ -169,14 +169,19 @@ public sealed partial class ClipboardSession(
             return;
         }
 
-        // Without a group, each file gets its own row. A package name ends in ".mgpasta.zip" and
-        // is shown as a folder, so "Fotos.mgpasta.zip" becomes "Fotos (pasta)".
+        // Without a group, each file gets its own row.
         notify(new Packet(
             "transfer", state, null,
-            offer.Name.EndsWith(".mgpasta.zip", StringComparison.OrdinalIgnoreCase)
-                ? offer.Name[..^".mgpasta.zip".Length] + " (pasta)"
-                : offer.Name, offer.Size, null, bytes, 0, receive ? 2 : 1, false, offer.Id));
+            RowName(offer.Name), offer.Size, null, bytes, 0, receive ? 2 : 1, false, offer.Id));
     }
+
+    /// <summary>
+    /// A file's name in its row. A package name ends in ".mgpasta.zip" and is shown as a folder,
+    /// so "Fotos.mgpasta.zip" becomes "Fotos (pasta)".
+    /// </summary>
+    public static string RowName(string name) => name.EndsWith(".mgpasta.zip", StringComparison.OrdinalIgnoreCase)
+        ? name[..^".mgpasta.zip".Length] + " (pasta)"
+        : name;
 
     /// <summary>
     /// Takes the group by reference so the field is cleared afterwards. "Concluído" reports the
