@@ -285,6 +285,8 @@ internal sealed class InstalledSessionBridge : IClipboardAgent, ICancellableClip
             if(error != null && error is not OperationCanceledException)
                 DiagnosticLog.Error("colar sem esperar (acesso instalado)",error);
             ready.TrySetException(error??new IOException("O auxiliar do Windows encerrou antes de receber a cópia."));
+            // Disposing the ended offer's source frees its registration on lifetime.
+            session.Dispose();
         },System.Threading.Tasks.TaskScheduler.Default);
         // The 25 seconds cover waiting for a slot, starting and verifying the helper, and its
         // reply. Past that a TimeoutException is thrown, although the background call goes on.

@@ -217,6 +217,9 @@ internal static partial class SessionAssistant
 			// Fails any still-waiting paste so the clipboard callback does not wait forever.
 			lock (gate) pending?.TrySetException(new IOException("A sessão terminou durante a colagem."));
 			control.Cancel();
+			// The receive loop is awaited, so no file message is still writing when finally closes the
+			// streams and deletes the folder.
+			try { await receive; } catch { }
 			if (!ct.IsCancellationRequested) try { await wire.SendAsync(new Packet("assist_offer_end"), ct); } catch { }
 		}
 		finally

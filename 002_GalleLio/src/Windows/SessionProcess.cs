@@ -158,9 +158,9 @@ internal static class SessionProcess
                 // Prefer the elevated full token when UAC split it.
                 Check(GetTokenInformation(token.DangerousGetHandle(),
                     TokenElevationType, buffer, 4, out _));
-                // When the type reads 2, the token is replaced by its linked token and the queried
-                // one is disposed. Any other value keeps the queried token.
-                if (Marshal.ReadInt32(buffer) == 2)
+                // When the type reads 3 (limited), the token is replaced by its linked full token
+                // and the queried one is disposed. Any other value keeps the queried token.
+                if (Marshal.ReadInt32(buffer) == 3)
                 {
                     Check(GetTokenInformation(token.DangerousGetHandle(),
                         TokenLinkedToken, buffer, (uint)nint.Size, out _));

@@ -523,7 +523,8 @@ internal static class VirtualFileClipboard
         /// </summary>
         private long position;
         /// <summary>
-        /// Opened lazily on the first byte and kept open until a zero-byte read.
+        /// Opened lazily on the first byte and kept open until the end of the file, a zero-byte read
+        /// or a failed wait.
         /// </summary>
         private FileStream? file;
 
@@ -539,7 +540,10 @@ internal static class VirtualFileClipboard
             {
                 // Blocks until there is data past position or the file is complete; errors reach
                 // Explorer as COMException.
-                var (path, available, complete) = tracker.Wait(name, position, size);
+                (string Path, long Available, bool Complete) state;
+                // A failed wait closes the file before the error reaches Explorer.
+                try { state = tracker.Wait(name, position, size); } catch { file?.Dispose(); file = null; throw; }
+                var (path, available, complete) = state;
                 var ready = available - position;
                 if (ready > 0)
                 {
@@ -564,7 +568,8 @@ internal static class VirtualFileClipboard
             // Finished becomes true only once position reaches size; a zero-byte read before that
             // leaves it false.
             if (total == 0 || position >= size) Progress.Finished = position >= size;
-            if (total == 0)
+            // The file closes at its end, whether Explorer stops at the size or reads zero bytes.
+            if (total == 0 || position >= size)
             {
                 file?.Dispose();
                 file = null;
