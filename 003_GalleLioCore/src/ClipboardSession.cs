@@ -221,6 +221,8 @@ public sealed partial class ClipboardSession(
                 if (picked is { Length: > 0 })
                 {
                     var entries = await Task.Run(() => ClipboardManifest.Build(picked, ct), ct);
+                    // Two picked items of one name can't both be a top-level entry of the manifest.
+                    if (ClipboardManifest.TopLevel(entries).Length != picked.Length) throw new IOException("Há arquivos com o mesmo nome. Envie-os separadamente.");
                     // Maps each picked item's top-level name to its parent directory. The first
                     // backslash segment of a manifest path then finds that parent and rebuilds the
                     // absolute source path.

@@ -35,9 +35,10 @@ public sealed class FileReceiver(FileStore files, Wire wire, CancellationToken c
         {
             if (packet.Kind == "file_begin")
             {
-                if (failed || files.TemporaryPath != null)
+                if (failed || files.CurrentName != null)
                 {
-                    failed = true; id = packet.Id; Row("Ocupado"); await wire.SendAsync(new Packet("file_error", packet.Id ?? "", null, "Outro arquivo em andamento."), ct); id = null; return true;
+                    // The refused file's id stands only for its row; the active transfer keeps its own.
+                    var active = id; failed = true; id = packet.Id; Row("Ocupado"); await wire.SendAsync(new Packet("file_error", packet.Id ?? "", null, "Outro arquivo em andamento."), ct); id = active; return true;
                 }
                 id = packet.Id; files.Begin(packet.Name ?? "", packet.Size); lastProgress = Environment.TickCount64; Row("Aguardando aceite");
             }

@@ -82,7 +82,7 @@ public sealed class FileStore : IDisposable
         // ValidateName applies when Existing later looks the file up.
         var name = finalName!; if (name.Length > 111) { var ext = Path.GetExtension(name); if (ext.Length > 20) ext = ""; name = name[..(111 - ext.Length)].TrimEnd('.', ' ') + ext; }
         var path = Path.Combine(DirectoryPath, preserveNames ? finalName! : Guid.NewGuid().ToString("N")[..8] + "-" + name);
-        File.Move(temporary!, path); temporary = null;
+        File.Move(temporary!, path); temporary = null; finalName = null;
         return Path.GetFileName(path);
     }
 
@@ -121,5 +121,5 @@ public sealed class FileStore : IDisposable
     /// Every field is set to null after release, so repeated calls do nothing more. A partial file
     /// that cannot be deleted is left in place.
     /// </summary>
-    public void Dispose() { output?.Dispose(); output = null; hash?.Dispose(); hash = null; if (temporary != null) { try { File.Delete(temporary); } catch (IOException) { } } temporary = null; }
+    public void Dispose() { output?.Dispose(); output = null; hash?.Dispose(); hash = null; if (temporary != null) { try { File.Delete(temporary); } catch (IOException) { } } temporary = null; finalName = null; }
 }

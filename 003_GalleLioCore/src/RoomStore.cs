@@ -121,8 +121,8 @@ public sealed class RoomStore(string path)
                     throw new InvalidDataException("Identidade inválida no backup.");
             }
         }
-        // Null computer lists are written as empty arrays.
-        return Save(rooms.Select(r => r with { Computers = r.Computers ?? [] }).ToArray());
+        // Null computer lists are written as empty arrays, and names as ValidateName trims them.
+        return Save(rooms.Select(r => r with { Name = r.Name.Trim(), Computers = (r.Computers ?? []).Select(c => c with { Name = c.Name.Trim() }).ToArray() }).ToArray());
     }
     /// <summary>
     /// The duplicate check ignores only case, not accents. The new room Id is a 32-character hex

@@ -171,6 +171,24 @@ public sealed class CoreJobTests
     }
 
     [Fact]
+    public async Task FileReceiver_refuses_a_second_file_and_finishes_the_first()
+    {
+        using var scratch = new Scratch();
+        var (sender, receiver) = await Loopback.WiresAsync(limit);
+        string? saved = null;
+        var files = new FileReceiver(new FileStore(scratch.Root), receiver, limit, _ => { }, path => { saved = path; return Task.CompletedTask; });
+        await files.HandleAsync(new Packet("file_begin", null, null, "a.txt", 3, null, 0, 0, 0, false, "t4"));
+        await files.HandleAsync(new Packet("file_begin", null, null, "b.txt", 3, null, 0, 0, 0, false, "t5"));
+        var busy = await sender.ReadAsync(limit);
+        Assert.Equal(("file_error", "t5"), (busy.Kind, busy.Text));
+        await files.HandleAsync(new Packet("file_chunk", null, "abc"u8.ToArray(), null, 0, null, 0, 0, 0, false, "t4"));
+        await files.HandleAsync(new Packet("file_end", null, null, null, 0, Convert.ToHexString(SHA256.HashData("abc"u8)), 0, 0, 0, false, "t4"));
+        var done = await sender.ReadAsync(limit);
+        Assert.Equal(("file_done", "t4"), (done.Kind, done.Text));
+        Assert.Equal("abc", File.ReadAllText(saved!));
+    }
+
+    [Fact]
     public async Task SessionFileBridge_moves_a_selection_and_refuses_folders()
     {
         using var scratch = new Scratch();
