@@ -29,6 +29,10 @@ internal sealed class ScreenView
     /// Starts at 0, so the first refresh request passes once the tick count is past 1000.
     /// </summary>
     private long lastRefreshRequest;
+    /// <summary>
+    /// Set while a needed full refresh waits out that one-second limit, so a later update asks.
+    /// </summary>
+    private bool refreshPending;
 
     public string Stats { get; private set; } = "";
 
@@ -69,13 +73,13 @@ internal sealed class ScreenView
     }
 
     // Returns true when a partial frame arrived without a bitmap to paint it
-    // on and a full refresh is warranted.
+    // on, or after such a frame whose request was held back, and a full refresh is warranted.
     public bool Paint(Image target, Decoded decoded)
     {
         var update = decoded.Update;
         // Taken before a bitmap is created below. A non-reset update holds only changed regions,
         // so without a bitmap it is painted onto a blank surface and a refresh is asked for.
-        var needsFull = bitmap is null && !update.Reset;
+        var needsFull = (bitmap is null || refreshPending) && !update.Reset;
         // A reset of unchanged size keeps the same bitmap and its old pixels, and only this
         // update's regions overwrite them.
         if (bitmap is null
@@ -131,12 +135,14 @@ internal sealed class ScreenView
             Stats = $"{update.FrameWidth} × {update.FrameHeight}";
         }
 
-        // Ask for a full refresh at most once a second.
+        // Ask for a full refresh at most once a second; one held back stays pending.
+        refreshPending = needsFull;
         if (needsFull)
         {
             if (now - lastRefreshRequest >= 1000)
             {
                 lastRefreshRequest = now;
+                refreshPending = false;
                 return true;
             }
         }
