@@ -179,8 +179,8 @@ public sealed partial class ClipboardSession(
     /// A file's name in its row. A package name ends in ".mgpasta.zip" and is shown as a folder,
     /// so "Fotos.mgpasta.zip" becomes "Fotos (pasta)".
     /// </summary>
-    public static string RowName(string name) => name.EndsWith(".mgpasta.zip", StringComparison.OrdinalIgnoreCase)
-        ? name[..^".mgpasta.zip".Length] + " (pasta)"
+    public static string RowName(string name) => name.EndsWith(FolderPackage.Suffix, StringComparison.OrdinalIgnoreCase)
+        ? name[..^FolderPackage.Suffix.Length] + " (pasta)"
         : name;
 
     /// <summary>

@@ -45,7 +45,7 @@ public sealed class ScreenEncoder(IScreenSource source)
 
     public byte[]? Encode(ScreenFrame frame, long nowMs, out byte[]? reuse)
     {
-        if (frame.Width < 1 || frame.Height < 1 || frame.Width > 8192 || frame.Height > 8192 ||
+        if (frame.Width < 1 || frame.Height < 1 || frame.Width > ScreenUpdate.MaxDimension || frame.Height > ScreenUpdate.MaxDimension ||
             frame.Pixels.Length < (long)frame.Width * frame.Height * 4)
             throw new InvalidDataException("Quadro de tela inválido.");
 

@@ -134,7 +134,7 @@ internal sealed class InstalledSessionBridge : IClipboardAgent, ICancellableClip
             // Text comes back as text only up to 1,000,000 characters. Every other response,
             // including longer text, is passed with its first packet to
             // SessionFileBridge.ReceiveAsync along with the cache folder.
-            if(response.Kind=="assist_text" && response.Text!=null && response.Text.Length<=1000000)
+            if(response.Kind=="assist_text" && response.Text!=null && response.Text.Length<=ClipboardSession.MaxTextCharacters)
                 return new ClipboardContent(response.Text);
             var files=await SessionFileBridge.ReceiveAsync(wire,cache,token,response);
             // The parent of the first file is recorded as the snapshot directory, which
@@ -147,7 +147,7 @@ internal sealed class InstalledSessionBridge : IClipboardAgent, ICancellableClip
     public async Task SetTextAsync(string text, CancellationToken ct)
     {
         CheckClipboard();
-        if(text.Length>1000000)
+        if(text.Length>ClipboardSession.MaxTextCharacters)
             throw new IOException("Texto muito grande. Envie como arquivo.");
         await CallAsync(new Packet("assist_text",text,null,null),Done,ct);
     }

@@ -163,19 +163,19 @@ internal sealed class ScreenView
     /// </summary>
     private static Cursor ToCursor(byte kind) => kind switch
     {
-        2 => Cursors.IBeam,
-        3 => Cursors.Wait,
-        4 => Cursors.Cross,
-        5 => Cursors.UpArrow,
-        6 => Cursors.SizeNWSE,
-        7 => Cursors.SizeNESW,
-        8 => Cursors.SizeWE,
-        9 => Cursors.SizeNS,
-        10 => Cursors.SizeAll,
-        11 => Cursors.No,
-        12 => Cursors.Hand,
-        13 => Cursors.AppStarting,
-        14 => Cursors.Help,
+        ScreenCursor.IBeam => Cursors.IBeam,
+        ScreenCursor.Wait => Cursors.Wait,
+        ScreenCursor.Cross => Cursors.Cross,
+        ScreenCursor.UpArrow => Cursors.UpArrow,
+        ScreenCursor.SizeNWSE => Cursors.SizeNWSE,
+        ScreenCursor.SizeNESW => Cursors.SizeNESW,
+        ScreenCursor.SizeWE => Cursors.SizeWE,
+        ScreenCursor.SizeNS => Cursors.SizeNS,
+        ScreenCursor.SizeAll => Cursors.SizeAll,
+        ScreenCursor.No => Cursors.No,
+        ScreenCursor.Hand => Cursors.Hand,
+        ScreenCursor.AppStarting => Cursors.AppStarting,
+        ScreenCursor.Help => Cursors.Help,
         _ => Cursors.Arrow,
     };
 
