@@ -332,8 +332,7 @@ public sealed partial class ClipboardSession(
             // The state field chooses the kind: flat outranks auto. The offer id travels in the
             // last field.
             await wire.SendAsync(new Packet("clipboard_request", flat ? FlatRequest : auto ? AutoRequest : null, null, id, 0, null, 0, 0, 0, false, offer), ct);
-            var content = await completion.Task.WaitAsync(ct);
-            return content;
+            return await completion.Task.WaitAsync(ct);
         }
         finally { requests.TryRemove(id, out _); flatPulls.TryRemove(id, out _); }
     }

@@ -54,7 +54,7 @@ public sealed class FileReceiver(FileStore files, Wire wire, CancellationToken c
                 if (id != null)
                 {
                     var saved = files.End(packet.Hash ?? ""); var path = files.Existing(saved);
-                    await completed(path); await wire.SendAsync(new Packet("file_done", id, null, saved, (long)new FileInfo(path).Length), ct); Row("Concluído");
+                    await completed(path); await wire.SendAsync(new Packet("file_done", id, null, saved, new FileInfo(path).Length), ct); Row("Concluído");
                 }
                 Reset();
             }

@@ -108,7 +108,7 @@ public static class FolderPackage
                 if (Directory.Exists(target) || File.Exists(target)) continue;
                 // If something takes the target between the check and the move, the filter lets
                 // the loop try the next name. Any other IOException propagates.
-                try { Directory.Move(scratch, target); return name = target; }
+                try { Directory.Move(scratch, target); return target; }
                 catch (IOException) when (Directory.Exists(target) || File.Exists(target)) { }
             }
         }

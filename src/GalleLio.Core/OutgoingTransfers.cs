@@ -18,7 +18,6 @@ namespace GalleLio.Core;
 /// </summary>
 public sealed class OutgoingTransfers(CancellationToken session)
 {
-    private CancellationToken Session = session;
     private readonly object gate = new();
     private CancellationTokenSource? active;
 
@@ -49,7 +48,7 @@ public sealed class OutgoingTransfers(CancellationToken session)
                 throw new IOException("Há uma transferência em andamento. Aguarde ou cancele antes de copiar/enviar novamente.");
             // Because the source is linked, ending the session also cancels the running operation,
             // while Cancel stops only this operation and leaves the session running.
-            current = CancellationTokenSource.CreateLinkedTokenSource(Session);
+            current = CancellationTokenSource.CreateLinkedTokenSource(session);
             active = current;
         }
         try

@@ -43,13 +43,11 @@ public partial class AccountWindow : Window
                 Registration.IsExpanded = true;
                 throw new InvalidOperationException("Informe também seu nome e telefone.");
             }
-            LoginResult result;
             try
             {
-                result = register
+                Result = register
                     ? await LicensingApi.Register(NameInput.Text, Email.Text, Phone.Text, Password.Password, machine, RelayAddress.Endpoint, KeepSignedIn.IsChecked == true)
                     : await LicensingApi.Login(Email.Text, Password.Password, machine, RelayAddress.Endpoint, false, KeepSignedIn.IsChecked == true);
-                Result = result;
             }
             catch (LicensingException error) when (!register && error.StatusCode == System.Net.HttpStatusCode.Conflict)
             {
@@ -60,8 +58,7 @@ public partial class AccountWindow : Window
                     Feedback.Text = "Troca cancelada. O outro dispositivo continua conectado.";
                     return;
                 }
-                result = await LicensingApi.Login(Email.Text, Password.Password, machine, RelayAddress.Endpoint, true, KeepSignedIn.IsChecked == true);
-                Result = result;
+                Result = await LicensingApi.Login(Email.Text, Password.Password, machine, RelayAddress.Endpoint, true, KeepSignedIn.IsChecked == true);
             }
             DialogResult = true;
         }

@@ -344,9 +344,7 @@ internal static class MachineService
         await Sc("stop", "GalleLioHost");
         for (int i = 0; i < 100; i++)
         {
-            uint state = State();
-            bool stopped = state <= 1;
-            if (stopped) return;
+            if (State() <= 1) return;
             await Task.Delay(200);
         }
         throw new IOException("Serviço ainda está encerrando. Aguarde antes de continuar.");

@@ -20,7 +20,6 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
-using CoreRuntime = GalleLio.Core;
 namespace GalleLio.Windows;
 
 internal static partial class SessionAssistant
