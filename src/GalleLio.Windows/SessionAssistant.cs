@@ -55,16 +55,16 @@ internal static partial class SessionAssistant
 	{
 		// Any escaping exception becomes exit code 1, distinct from the validation exit code 2
 		// returned by Reject.
-		try { return RunCore(pipeName, parentId); } catch (Exception ex) { DiagnosticLog.Stage($"diagnóstico auxiliar D3: falha na inicialização ({ex.GetType().Name}, 0x{ex.HResult:X8})"); return 1; }
+		try { return RunCore(pipeName, parentId); } catch (Exception ex) { DiagnosticLog.Stage($"diagnóstico auxiliar: falha na inicialização ({ex.GetType().Name}, 0x{ex.HResult:X8})"); return 1; }
 	}
 	private static int Reject(string reason)
 	{
-		DiagnosticLog.Stage("diagnóstico auxiliar D3: validação recusada — " + reason);
+		DiagnosticLog.Stage("diagnóstico auxiliar: validação recusada — " + reason);
 		return 2;
 	}
 	private static int RunCore(string pipeName, int parentId)
 	{
-		DiagnosticLog.Stage("diagnóstico auxiliar D3: entrada no processo");
+		DiagnosticLog.Stage("diagnóstico auxiliar: entrada no processo");
 		using var identity = WindowsIdentity.GetCurrent();
 		if (identity.IsSystem) return Reject("identidade LocalSystem");
 		// Accepts only the prefix followed by exactly 32 hex digits, the Guid "N" form with no
@@ -73,7 +73,7 @@ internal static partial class SessionAssistant
 			!Guid.TryParseExact(pipeName["GalleLio.Assist.".Length..], "N", out _))
 			return Reject("formato do canal inválido");
 		if (parentId <= 0) return Reject("identificador do processo pai inválido");
-		DiagnosticLog.Stage("diagnóstico auxiliar D3: validações iniciais concluídas");
+		DiagnosticLog.Stage("diagnóstico auxiliar: validações iniciais concluídas");
 		var stop = new CancellationTokenSource();
 		try
 		{
