@@ -27,7 +27,7 @@ public sealed class FileReceiver(FileStore files, Wire wire, CancellationToken c
         {
             // id is cleared, briefly set again so the Cancelado row carries it, then cleared once
             // more.
-            var exceptId = packet.Id; Reset(); id = exceptId; Row("Cancelado"); id = null;
+            var cancelledId = packet.Id; Reset(); id = cancelledId; Row("Cancelado"); id = null;
             if (packet.Kind != "file_end") await wire.SendAsync(new Packet("file_cancel", packet.Id), ct);
             Reset(); return true;
         }

@@ -9,7 +9,7 @@ namespace GalleLio.Windows;
 
 internal sealed partial class DuplicationException
 {
-    public DuplicationException(string step, int hr) : base($"A captura da tela falhou em {step} (0x{hr:X8}).") { HResult2 = hr; }
+    public DuplicationException(string step, int hr) : base($"A captura da tela falhou em {step} (0x{hr:X8}).") { ErrorCode = hr; }
 }
 
 internal sealed partial class DesktopDuplication

@@ -9,7 +9,7 @@ using System.Runtime.InteropServices;
 
 namespace GalleLio.Windows;
 
-internal sealed partial class DuplicationException : Exception { public int HResult2 { get; } }
+internal sealed partial class DuplicationException : Exception { public int ErrorCode { get; } }
 
 internal sealed partial class DesktopDuplication : IDisposable
 {

@@ -172,11 +172,11 @@ internal static class MachineService
                     if (requestedUpdate || Environment.TickCount64 >= nextUpdateCheck)
                     {
                         // Remote support can be in progress while the timer fires.
-                        var peer = !requestedUpdate ? MachineAccess.Status() : null;
+                        var status = !requestedUpdate ? MachineAccess.Status() : null;
                         // A null status counts as not connected, so a timed install proceeds. When
                         // Connected is true, nextUpdateCheck stays unchanged and the check repeats
                         // a second later.
-                        if (requestedUpdate || peer is not { Connected: true })
+                        if (requestedUpdate || status is not { Connected: true })
                         {
                             if (requestedUpdate)
                             {

@@ -649,9 +649,9 @@ public static class Updater
       // Convert.ToHexString yields uppercase hex, so the expected digest is uppercased before
       // comparing; a size mismatch fails the same way.
       if(locked.Length!=info.Size || digest != info.Sha256.ToUpperInvariant()) throw new InvalidDataException("O instalador baixado foi alterado. Tente atualizar de novo.");
-      var process=new ProcessStartInfo(setup,"/S /RELAUNCH"){UseShellExecute=true,Verb="runas"};
+      var start=new ProcessStartInfo(setup,"/S /RELAUNCH"){UseShellExecute=true,Verb="runas"};
       // The runas verb asks for elevation; error 1223 from that request becomes a cancellation.
-      try { using var _=Process.Start(process); }
+      try { using var _=Process.Start(start); }
       catch(System.ComponentModel.Win32Exception exception) when(exception.NativeErrorCode==1223) { throw new OperationCanceledException("Atualização cancelada na permissão do Windows."); }
     }
     finally { await locked.DisposeAsync(); }

@@ -144,7 +144,7 @@ internal static partial class SessionAssistant
 				pasting: () => wire.SendAsync(new Packet("assist_offer_pasting"), ct));
 			// Taken after the offer is placed, so any later change in the sequence number means
 			// the clipboard was replaced.
-			uint pasteSeed = GetClipboardSequenceNumber();
+			uint offerSequence = GetClipboardSequenceNumber();
 			await wire.SendAsync(new Packet("assist_offer_ready"), ct);
 			DiagnosticLog.Stage($"colar: lista do técnico pronta na área de transferência ({entries.Length} itens)");
 			using var control = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -210,7 +210,7 @@ internal static partial class SessionAssistant
 			while (!receive.IsCompleted && Environment.TickCount64 < deadline)
 			{
 				await Task.WhenAny(receive, Task.Delay(1_000, ct));
-				if (GetClipboardSequenceNumber() != pasteSeed && !Waiting()) break;
+				if (GetClipboardSequenceNumber() != offerSequence && !Waiting()) break;
 			}
 			if (receive.IsFaulted && !ct.IsCancellationRequested) DiagnosticLog.Error("colar sem esperar (auxiliar)", receive.Exception!.GetBaseException());
 			// Fails any still-waiting paste so the clipboard callback does not wait forever.

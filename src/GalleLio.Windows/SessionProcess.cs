@@ -254,9 +254,9 @@ internal static class SessionProcess
             Check(CreateProcessAsUserW(token.DangerousGetHandle(), application, new System.Text.StringBuilder("\"" + application + "\" " + arguments),
                 nint.Zero, nint.Zero, false, 0x00000400, environment, AppContext.BaseDirectory, ref startup, out info));
             if (waitMilliseconds <= 0) return 0;
-            using var worker = Process.GetProcessById((int)info.Id);
+            using var process = Process.GetProcessById((int)info.Id);
             // On timeout the process keeps running and only the result is -2.
-            return worker.WaitForExit(waitMilliseconds) ? worker.ExitCode : -2;
+            return process.WaitForExit(waitMilliseconds) ? process.ExitCode : -2;
         }
         finally
         {

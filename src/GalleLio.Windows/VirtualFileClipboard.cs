@@ -247,8 +247,8 @@ internal static class VirtualFileClipboard
                 Watch(reader, running);
                 // Returns a COM pointer to a wrapper over the managed reader. Once COM releases
                 // that pointer, Watch's weak reference can see the reader collected.
-                var rcw = Marshal.GetComInterfaceForObject(reader, typeof(IStream));
-                medium = new STGMEDIUM { tymed = TYMED.TYMED_ISTREAM, unionmember = rcw };
+                var pointer = Marshal.GetComInterfaceForObject(reader, typeof(IStream));
+                medium = new STGMEDIUM { tymed = TYMED.TYMED_ISTREAM, unionmember = pointer };
                 return;
             }
             // Cópia achatada: cada arquivo chega com o nome da sua posição na lista.
@@ -262,8 +262,8 @@ internal static class VirtualFileClipboard
                 // entry.Path.
                 var reader = new ProgressiveStream(tracker, ClipboardSession.FlatName(format.lindex), entry.Size);
                 Watch(reader, running);
-                var rcw = Marshal.GetComInterfaceForObject(reader, typeof(IStream));
-                medium = new STGMEDIUM { tymed = TYMED.TYMED_ISTREAM, unionmember = rcw };
+                var pointer = Marshal.GetComInterfaceForObject(reader, typeof(IStream));
+                medium = new STGMEDIUM { tymed = TYMED.TYMED_ISTREAM, unionmember = pointer };
                 return;
             }
             // Arquivo em subpasta: lido da cópia recebida depois que a transferência termina.
