@@ -5,6 +5,7 @@
  * Sign makes RSA-PSS signatures over strings such as those built by ProofMessage. Plain PFX byte
  * arrays are zeroed after use.
  */
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 
@@ -13,13 +14,13 @@ namespace GalleLio.Core;
 public sealed class DeviceIdentity : IDisposable
 {
     public string Id { get; }
-    public System.Security.Cryptography.X509Certificates.X509Certificate2 Certificate { get; }
+    public X509Certificate2 Certificate { get; }
     /// <summary>
     /// Splits the ID into four groups of three, e.g. "123456789012" becomes "123 456 789 012". This
     /// relies on Id already having exactly 12 characters.
     /// </summary>
     public string DisplayId => string.Join(' ', Enumerable.Range(0, 4).Select(i => Id.Substring(i * 3, 3)));
-    private DeviceIdentity(string id, System.Security.Cryptography.X509Certificates.X509Certificate2 certificate) { Id = NormalizeId(id); Certificate = certificate; }
+    private DeviceIdentity(string id, X509Certificate2 certificate) { Id = NormalizeId(id); Certificate = certificate; }
     /// <summary>
     /// Spaces and hyphens are treated as separators, so "123-456 789 012" becomes "123456789012".
     /// Anything other than exactly twelve ASCII digits is rejected.
@@ -41,7 +42,7 @@ public sealed class DeviceIdentity : IDisposable
             {
                 // The PFX is loaded with no password. EphemeralKeySet keeps the private key in
                 // memory only, and Exportable lets ExportProtected export the certificate again.
-                var certificate = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12(pkcs, null, System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.Exportable | System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.EphemeralKeySet);
+                var certificate = X509CertificateLoader.LoadPkcs12(pkcs, null, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet);
                 if (!certificate.HasPrivateKey)
                 {
                     certificate.Dispose();
@@ -49,18 +50,18 @@ public sealed class DeviceIdentity : IDisposable
                 }
                 return new DeviceIdentity(stored.Id, certificate);
             }
-            finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(pkcs); }
+            finally { CryptographicOperations.ZeroMemory(pkcs); }
         }
 
         if (File.Exists(path)) return Load();
         // Two random numbers from 100000 to 999999 joined together always give exactly 12 digits
         // with a nonzero first digit, so NormalizeId accepts the result.
-        var id = System.Security.Cryptography.RandomNumberGenerator.GetInt32(100000, 1000000).ToString() + System.Security.Cryptography.RandomNumberGenerator.GetInt32(100000, 1000000);
+        var id = RandomNumberGenerator.GetInt32(100000, 1000000).ToString() + RandomNumberGenerator.GetInt32(100000, 1000000);
         using var certificate = Security.NewCertificate(TimeSpan.FromDays(3650));
-        var pkcs = certificate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx);
+        var pkcs = certificate.Export(X509ContentType.Pfx);
         byte[] wrapped;
         // The unwrapped PFX is cleared even when protect throws.
-        try { wrapped = protect(pkcs); } finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(pkcs); }
+        try { wrapped = protect(pkcs); } finally { CryptographicOperations.ZeroMemory(pkcs); }
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
@@ -79,19 +80,19 @@ public sealed class DeviceIdentity : IDisposable
 
     public void ExportProtected(string path, Func<byte[], byte[]> protect)
     {
-        var pkcs = Certificate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx);
+        var pkcs = Certificate.Export(X509ContentType.Pfx);
         var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         // The target is replaced with the finished temporary file in a single move; the temporary
         // file is deleted if any step fails.
         try { File.WriteAllText(temp, JsonSerializer.Serialize(new IdentityFile(Id, Convert.ToBase64String(protect(pkcs))))); File.Move(temp, path, true); }
-        finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(pkcs); if (File.Exists(temp)) File.Delete(temp); }
+        finally { CryptographicOperations.ZeroMemory(pkcs); if (File.Exists(temp)) File.Delete(temp); }
     }
 
     public string Sign(string message)
     {
-        using var key = Certificate.GetRSAPrivateKey() ?? throw new System.Security.Cryptography.CryptographicException("Identidade RSA ausente.");
+        using var key = Certificate.GetRSAPrivateKey() ?? throw new CryptographicException("Identidade RSA ausente.");
         // Signs the UTF-8 bytes with SHA-256 and PSS padding and returns the signature as Base64.
-        return Convert.ToBase64String(key.SignData(System.Text.Encoding.UTF8.GetBytes(message), System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pss));
+        return Convert.ToBase64String(key.SignData(System.Text.Encoding.UTF8.GetBytes(message), HashAlgorithmName.SHA256, RSASignaturePadding.Pss));
     }
 
     /// <summary>

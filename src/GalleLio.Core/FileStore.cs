@@ -5,16 +5,17 @@
  * a hex digest. Begin, Chunk and End must come in that order, and Dispose or Abort drops the
  * partial file.
  */
+using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace GalleLio.Core;
 
 public sealed class FileStore : IDisposable
 {
-    private System.IO.FileStream? output;
+    private FileStream? output;
     private string? temporary, finalName;
     private long expected, received;
-    private System.Security.Cryptography.IncrementalHash? hash;
+    private IncrementalHash? hash;
     private readonly bool preserveNames;
 
     public string DirectoryPath { get; }
@@ -55,8 +56,8 @@ public sealed class FileStore : IDisposable
         expected = size; received = 0; temporary = Path.Combine(DirectoryPath, Guid.NewGuid() + ".partial");
         // CreateNew fails rather than overwrite an existing file. A buffer size of 1 turns off
         // FileStream buffering, so each chunk goes straight to the file.
-        output = new System.IO.FileStream(temporary, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.Read | System.IO.FileShare.Delete, 1);
-        hash = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
+        output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.Read | FileShare.Delete, 1);
+        hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
     }
 
     public void Chunk(byte[]? data)
@@ -75,7 +76,7 @@ public sealed class FileStore : IDisposable
         var actual = hash!.GetHashAndReset();
         // The hashes are compared in constant time, and a digest that is not valid hex makes
         // FromHexString throw.
-        if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(actual, Convert.FromHexString(digest))) throw new InvalidDataException("Integridade do arquivo não confere.");
+        if (!CryptographicOperations.FixedTimeEquals(actual, Convert.FromHexString(digest))) throw new InvalidDataException("Integridade do arquivo não confere.");
         output.Dispose(); output = null; hash.Dispose(); hash = null;
         // Names over 111 characters are cut, keeping an extension of up to 20 characters. The
         // 8-character prefix and hyphen added below then bring the total to at most 120, the limit
@@ -104,7 +105,7 @@ public sealed class FileStore : IDisposable
     var name = ValidateName(sendAs ?? Path.GetFileName(path));
         await wire.SendAsync(new Packet(prefix + "_begin", null, null, name, total, null, 0, 0, 0, false, id), ct);
         progress?.Invoke(new Packet("progress", "Enviando", null, name, total, null, 0, 0, 0, false, id));
-        using var digest = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256); var buffer = new byte[65536];
+        using var digest = IncrementalHash.CreateHash(HashAlgorithmName.SHA256); var buffer = new byte[65536];
         // buffer[..count] copies the bytes that were read, so each packet gets its own array while
         // buffer is reused.
         while (await file.ReadAsync(buffer, ct) is int count && count > 0) { digest.AppendData(buffer, 0, count); await wire.SendAsync(new Packet(prefix + "_chunk", null, buffer[..count], null, 0, null, 0, 0, 0, false, id), ct); sent += count; var now = Environment.TickCount64; if (now - last >= 250) { last = now; progress?.Invoke(new Packet("progress", "Enviando", null, name, total, null, sent, 0, 0, false, id)); } }
